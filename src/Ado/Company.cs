@@ -135,9 +135,9 @@ namespace BelleRia.Ado
                 code.Summary = "从客户获取到的信息中，参数个数不正确！";
                 return code;
             }
-            string[] str = HttpUtility.UrlDecode(BelleRia.Base.PublicFunction.unescape(BelleRia.Base.PublicFunction.unescape(s[1]))).Split('=');
+            string[] str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(s[1]))).Split('=');
             string title = str[1];
-            str = HttpUtility.UrlDecode(BelleRia.Base.PublicFunction.unescape(BelleRia.Base.PublicFunction.unescape(s[2]))).Substring(6).Split('§');
+            str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(s[2]))).Substring(6).Split('§');
             string[] titleString = title.Split('∝');
             StringBuilder sb1 = new StringBuilder();
             StringBuilder sbColumn = new StringBuilder();

@@ -643,9 +643,7 @@ namespace BelleRia.Ado
             ParameterList list = new ParameterList();
             list.addParameter("@BatchName", SqlDbType.VarChar, 500,BelleRia.Base.PublicFuction.CNullToStr(condition["BatchName"]).Trim());
             list.addParameter("@ExcelName", SqlDbType.VarChar, 500, BelleRia.Base.PublicFuction.CNullToStr(condition["ExcelName"]).Trim());
-            // This slot is filled from the IsCheck key, the same value that is passed as @IsCheck
-            // below.
-            list.addParameter("@PreinctIds", SqlDbType.VarChar, 500, condition["IsCheck"]);
+            list.addParameter("@PreinctIds", SqlDbType.VarChar, 500, condition["PreinctIds"]);
             list.addParameter("@IsCheck", SqlDbType.VarChar, 20, condition["IsCheck"]);
             list.addParameter("@IsSuccess", SqlDbType.VarChar, 20, condition["IsSuccess"]);
             list.addParameter("@IsImport", SqlDbType.VarChar, 20, condition["IsImport"]);

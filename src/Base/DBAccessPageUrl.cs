@@ -416,7 +416,7 @@ namespace BelleRia.Base
             }
         }
 
-        public static void WriteLog(string fileName, string connectionString, string sql, Exception e)
+        public static void WriteLog(string fileName, string connectionString, string sql, Exception e = null)
         {
             string userInfo = string.Empty;
             if (HttpContext.Current != null && HttpContext.Current.Session != null && HttpContext.Current.Session["UserName"] != null && HttpContext.Current.Session["UserID"] != null)

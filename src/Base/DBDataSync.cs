@@ -120,7 +120,7 @@ namespace BelleRia.Base
                 retCode.Code = 100;
 
                 //从参数获取允许从分数据库获取数据的时间间隔
-                int intervalDay = PublicFuction.CNullToInt(new SystemParamValue().GetParamValue(90100585005, 1));
+                int intervalDay = PublicFuction.CNullToInt(new SystemParamValue().getParamValue("90100585005", "1"));
 
                 DBAccess[] dbAccess = new DBAccessPageUrl().GetDBAccessAll();
 
@@ -268,7 +268,7 @@ namespace BelleRia.Base
         public ReturnCode UpdatePrecinctAndCustomerSyncDateTime()
         {
             string strSql = @"Update System_Configs set PrecinctLastSyncDateTime = getdate(),CustomerLastSyncDateTime = getdate()";
-            return DataSource.Execute(strSql);
+            return DataSource.Execute(strSql, null);
         }
 
         /// <summary>
@@ -616,7 +616,7 @@ namespace BelleRia.Base
         private bool StopDataSyncFromAllSub()
         {
             string sql = @"update System_Configs set DataSyncState='Stoped'";
-            ReturnCode rc = DataSource.Execute(sql);
+            ReturnCode rc = DataSource.Execute(sql, null);
             return rc.Code > 0;
         }
 
@@ -676,7 +676,7 @@ namespace BelleRia.Base
         private bool StopPrecinctDataSyncFromAllSub()
         {
             string strSql = @"update System_Configs set DataSyncState='Stoped'";
-            ReturnCode returnCode = DataSource.Execute(strSql);
+            ReturnCode returnCode = DataSource.Execute(strSql, null);
             return returnCode.Code > 0;
         }
 

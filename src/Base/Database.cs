@@ -255,6 +255,14 @@ namespace BelleRia.Base
         {
             return ExecuteDataset(commandText, sqlParameters, tableName, ds);
         }
+
+        /// <summary>
+        /// 执行sql，返回dataTable
+        /// </summary>
+        public ReturnCode Query(string commandText, ParameterList sqlParameters, DataTable dt)
+        {
+            return ExecuteDataset(commandText, sqlParameters, dt);
+        }
         #endregion
 
         #region Execute
