@@ -997,7 +997,7 @@ namespace BelleRia.Matrix
         /// </summary>
         private static string GetConditionStrFromJson(object jsonObj)
         {
-            return jsonObj.ToString().Replace("\r\n", "").Replace("\"", "").Replace(" ", "").Replace("{", "").Replace("}", "");
+            return jsonObj.ToString().Replace("\r\n", "").Replace("\n", "").Replace("\"", "").Replace(" ", "").Replace("{", "").Replace("}", "");
         }
 
         /// <summary>
