@@ -288,14 +288,15 @@ namespace BelleRia.Base
 
                 //小程序的唯一凭证密钥
                 string appSecret = "YOUR_APP_SECRET";
-                string url = "https://api.weixin.qq.com/cgi-bin/token?grant_type=client_credential&appid={0}&secret={1}";
-                string url1 = "https://api.weixin.qq.com/wxa/getwxacodeunlimit?access_token={0}";
+                //微信接口地址，取配置 WeixinApiUrl，默认 https://api.weixin.qq.com
+                string apiUrl = System.Configuration.ConfigurationSettings.AppSettings["WeixinApiUrl"] ?? "https://api.weixin.qq.com";
+                string url = apiUrl + "/cgi-bin/token?grant_type=client_credential&appid={0}&secret={1}";
+                string url1 = apiUrl + "/wxa/getwxacodeunlimit?access_token={0}";
                 Image img = null;
-                // The page, scene and flags sent are fixed values. The page and scene parameters
-                // are not placed in the request.
+                // The page and scene sent are the ones given; the flags are fixed values.
                 Dictionary<string, object> pages = new Dictionary<string, object>();
-                pages.Add("page", "pages/HomePage/HomePage");
-                pages.Add("scene", "a=1");
+                pages.Add("page", page);
+                pages.Add("scene", scene);
                 pages.Add("check_path", false);
                 pages.Add("env_version", "trial");
 
