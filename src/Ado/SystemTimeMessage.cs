@@ -422,7 +422,7 @@ namespace BelleRia.Ado
             }
             if (Reamrk != null && !Reamrk.Equals(""))
             {
-                Parameters.addParameter("@Reamrk", Reamrk);
+                Parameters.addParameter("@Remark", Reamrk);
             }
             //发送时间默认为当前时间
             Parameters.addParameter("@SendDateTime", System.DateTime.Now.ToString());
@@ -505,7 +505,7 @@ namespace BelleRia.Ado
             }
             if (Reamrk != null && !Reamrk.Equals(""))
             {
-                Parameters.addParameter("@Reamrk", Reamrk);
+                Parameters.addParameter("@Remark", Reamrk);
             }
             Parameters.addConditions("AND", "TypeID='" + (TypeID ?? string.Empty).Replace("'", "''") + "' ");
             Parameters.addConditions("AND", "WorkID='" + (WorkID ?? string.Empty).Replace("'", "''") + "' ");
