@@ -94,7 +94,7 @@ namespace SqlServerStandIn
             foreach (var c in cols)
             {
                 Int(0);
-                UShort((c.Nullable ? 0x01 : 0) | 0x08 | (c.Identity ? 0x10 : 0)); // updatability: unknown
+                UShort(0x01 | 0x08 | (c.Identity ? 0x10 : 0)); // always nullable: Mono reads a NOT NULL INTN wrongly
                 TypeInfo(c.Kind, c.Precision, c.Scale);
                 BVarChar(c.Name);
             }
