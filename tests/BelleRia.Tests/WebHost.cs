@@ -17,7 +17,8 @@
 // PageException with the original type, message and stack. Response.Redirect ends the body and
 // shows as Status 302 and Location; Server.Transfer/Execute writes "page:" + path to Output.
 // Test classes that use it go in [Collection("Web")]: requests one at a time, one site and one
-// stand-in for the run (SqlServerFixture starts it and stops it at the end).
+// stand-in for the run (SqlServerFixture starts it and stops it at the end). As in a running
+// application, what the library keeps in statics or HttpRuntime.Cache outlives a request.
 using System;
 using System.IO;
 using System.Reflection;
