@@ -26,6 +26,8 @@ namespace SqlServerStandIn
         public SqlKind Kind;
         public object? Value;
         public bool IsOutput;
+        /// <summary>A decimal's precision and scale as the client declared them.</summary>
+        public byte Precision = 38, Scale = 15;
     }
 
     /// <summary>What a batch or a procedure sends back, in order.</summary>
@@ -60,8 +62,9 @@ namespace SqlServerStandIn
         void Reset();
         /// <summary>The columns of a table, for SqlBulkCopy's metadata.</summary>
         IReadOnlyList<ColumnInfo> DescribeTable(string table);
-        /// <summary>Rows of an `insert bulk`, identity values kept.</summary>
-        void BulkInsert(string table, IReadOnlyList<string> columns, IEnumerable<object?[]> rows);
+        /// <summary>Rows of an `insert bulk`, identity values kept; a null takes the column's
+        /// default unless keepNulls (SqlBulkCopyOptions.KeepNulls, `with (KEEP_NULLS)`).</summary>
+        void BulkInsert(string table, IReadOnlyList<string> columns, IEnumerable<object?[]> rows, bool keepNulls);
     }
 
     public interface IEngine

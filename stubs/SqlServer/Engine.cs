@@ -194,6 +194,8 @@ namespace SqlServerStandIn
         {
             public string[] Names = Array.Empty<string>();
             public string?[] DeclTypes = Array.Empty<string?>();
+            /// <summary>The table an identity column (declared INTEGER) comes from.</summary>
+            public string?[] Tables = Array.Empty<string?>();
             public List<object?[]> Rows = new();
             public int Changes;
         }
@@ -219,10 +221,12 @@ namespace SqlServerStandIn
                 int nc = raw.sqlite3_column_count(stmt);
                 res.Names = new string[nc];
                 res.DeclTypes = new string?[nc];
+                res.Tables = new string?[nc];
                 for (int i = 0; i < nc; i++)
                 {
                     res.Names[i] = raw.sqlite3_column_name(stmt, i).utf8_to_string() ?? "";
                     res.DeclTypes[i] = raw.sqlite3_column_decltype(stmt, i).utf8_to_string();
+                    if (res.DeclTypes[i] == "INTEGER") res.Tables[i] = raw.sqlite3_column_table_name(stmt, i).utf8_to_string();
                 }
                 if (metadataOnly) return res;
                 while (true)
@@ -334,9 +338,11 @@ namespace SqlServerStandIn
             };
         }
 
-        /// <summary>The T-SQL type of an identity column (declared "INTEGER" in SQLite) by column name.</summary>
-        public string IdentityType(string column) =>
-            Scalar("SELECT type FROM __identity WHERE col=@0 ORDER BY type='bigint' DESC LIMIT 1", column) as string ?? "bigint";
+        /// <summary>The T-SQL type of an identity column (declared "INTEGER" in SQLite): by its table
+        /// when SQLite tells it, else by column name.</summary>
+        public string IdentityType(string column, string? table = null) =>
+            (table != null ? Scalar("SELECT type FROM __identity WHERE tbl=@0", table) as string : null)
+            ?? Scalar("SELECT type FROM __identity WHERE col=@0 ORDER BY type='bigint' DESC LIMIT 1", column) as string ?? "bigint";
     }
 
     /// <summary>A stored procedure: its parsed CREATE statement and the text its offsets refer to.</summary>

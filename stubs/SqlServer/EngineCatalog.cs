@@ -107,6 +107,9 @@ namespace SqlServerStandIn
         }
 
         public static bool IsText(string type) => Values.BaseType(type) is "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "sysname" or "uniqueidentifier" or "xml";
+        public static bool IsNumber(string type) => Values.BaseType(type) is "int" or "bigint" or "smallint" or "tinyint" or "bit"
+            or "decimal" or "numeric" or "money" or "smallmoney" or "float" or "real";
+
         public static bool IsDate(string type) => Values.BaseType(type) is "datetime" or "smalldatetime" or "date" or "datetime2";
 
         /// <summary>The SQLite statements that create a table (and keep its identity and datetime columns right).</summary>
@@ -127,6 +130,7 @@ namespace SqlServerStandIn
                 if (c.NotNull) sb.Append(" NOT NULL");
                 if (c.Default != null) sb.Append(" DEFAULT (").Append(c.Default).Append(')');
                 if (IsText(c.Type)) sb.Append(" COLLATE TSQLCI");
+                else if (IsDate(c.Type)) sb.Append(" COLLATE TSQLDATE");
             }
             var pkCols = cols.Where(c => c.PrimaryKey && !c.Identity).ToList();
             if (pkCols.Count > 1) sb.Append(ident == null ? ", PRIMARY KEY (" : ", UNIQUE (").Append(string.Join(", ", pkCols.Select(c => Quote(c.Name)))).Append(')');
@@ -135,11 +139,17 @@ namespace SqlServerStandIn
             var list = new List<string> { sb.ToString() };
             if (ident != null)
                 list.Add($"INSERT OR REPLACE INTO __identity(tbl, col, type) VALUES ('{realName.Replace("'", "''")}', '{ident.Name.Replace("'", "''")}', '{Values.BaseType(ident.Type)}')");
+            // text put into a datetime or numeric column is converted as SQL Server converts it
+            // ('' to 0, '2024-1-2' to a datetime), or the statement fails (245 'abc' to int); a
+            // number is cut to the column's type (2.7 in an int is 2, 1.005 in a decimal(18,2) 1.01)
             var dates = cols.Where(c => !c.Identity && IsDate(c.Type)).Select(c => Quote(c.Name)).ToList();
-            if (dates.Count > 0)
+            var numbers = cols.Where(c => !c.Identity && IsNumber(c.Type)).ToList();
+            if (dates.Count > 0 || numbers.Count > 0)
             {
-                var when = string.Join(" OR ", dates.Select(d => $"(typeof(NEW.{d}) = 'text' AND NEW.{d} IS NOT tsql_dtnorm(NEW.{d}))"));
-                var set = string.Join(", ", dates.Select(d => $"{d} = tsql_dtnorm({d})"));
+                var when = string.Join(" OR ", dates.Select(d => $"(typeof(NEW.{d}) = 'text' AND NEW.{d} IS NOT tsql_dtnorm(NEW.{d}))")
+                    .Concat(numbers.Select(c => $"(typeof(NEW.{Quote(c.Name)}) IN ('text', 'real') AND NEW.{Quote(c.Name)} IS NOT tsql_convert('{c.Type.Replace("'", "''")}', NEW.{Quote(c.Name)}))")));
+                var set = string.Join(", ", dates.Select(d => $"{d} = tsql_dtnorm({d})")
+                    .Concat(numbers.Select(c => $"{Quote(c.Name)} = tsql_convert('{c.Type.Replace("'", "''")}', {Quote(c.Name)})")));
                 var tt = temp ? "TEMP " : "";
                 foreach (var ev in new[] { "INSERT", "UPDATE" })
                     list.Add($"CREATE {tt}TRIGGER {Quote("__dt_" + ev + "_" + realName)} AFTER {ev} ON {Quote(realName)} FOR EACH ROW WHEN {when} " +
@@ -175,7 +185,7 @@ namespace SqlServerStandIn
             {
                 var ci = new ColumnInfo { Name = names != null && i < names.Length && names[i] != null ? names[i]! : r.Names[i] };
                 var decl = r.DeclTypes[i];
-                if (decl == "INTEGER") { ci.Identity = true; ci.Nullable = false; decl = db.IdentityType(r.Names[i]); }
+                if (decl == "INTEGER") { ci.Identity = true; ci.Nullable = false; decl = db.IdentityType(r.Names[i], i < r.Tables.Length ? r.Tables[i] : null); }
                 if (string.IsNullOrEmpty(decl) && hints != null && i < hints.Length) decl = hints[i];
                 SqlKind kind;
                 if (!string.IsNullOrEmpty(decl)) kind = Values.KindOf(decl, out ci.Precision, out ci.Scale);

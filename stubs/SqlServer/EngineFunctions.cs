@@ -189,7 +189,10 @@ namespace SqlServerStandIn
                     {
                         if (!TryNumber(v, out var n, out _)) { if (v is string es && es.Trim().Length == 0) return 0.0; throw Conversion(ToText(v), b); }
                         int sc = b == "decimal" || b == "numeric" ? (args.Length > 1 ? args[1] : 0) : 4;
-                        var r = Math.Round(n, Math.Max(0, Math.Min(15, sc)), MidpointRounding.AwayFromZero);
+                        int digits = Math.Max(0, Math.Min(15, sc));
+                        // rounded as a decimal, so that 1.005 (binary 1.00499...) becomes 1.01 as in SQL Server
+                        var r = Math.Abs(n) < 7.9e27 ? (double)Math.Round((decimal)n, digits, MidpointRounding.AwayFromZero)
+                                                     : Math.Round(n, digits, MidpointRounding.AwayFromZero);
                         return sc == 0 ? (object)(double)r : r;
                     }
                 case "float": case "real":
@@ -306,6 +309,18 @@ namespace SqlServerStandIn
         };
 
         /// <summary>T-SQL comparison of strings under a case-insensitive collation: trailing spaces ignored.</summary>
+        /// <summary>The collation of datetime columns: text compared with them is read as a date, as SQL
+        /// Server converts it ('2024-1-2', '2024/01/02 08:00' against the stored form).</summary>
+        public static int CompareDates(string? a, string? b)
+        {
+            a ??= ""; b ??= "";
+            if (!(IsStoredDate(a) && IsStoredDate(b)) && TryParseDate(a, out var x) && TryParseDate(b, out var y))
+                return x.CompareTo(y);
+            return string.CompareOrdinal(a, b);
+        }
+
+        static bool IsStoredDate(string s) => s.Length == 23 && s[4] == '-' && s[10] == ' ' && s[19] == '.';
+
         public static int CompareCI(string? a, string? b) =>
             string.Compare((a ?? "").TrimEnd(' '), (b ?? "").TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
     }
@@ -331,6 +346,7 @@ namespace SqlServerStandIn
                 c.CreateFunction<object?>(name, a => { try { return f(a); } catch (SqlError e) { throw new SqliteException("#" + e.Number + "#" + e.Message, 1); } }, det);
 
             c.CreateCollation("TSQLCI", (x, y) => Values.CompareCI(x, y));
+            c.CreateCollation("TSQLDATE", (x, y) => Values.CompareDates(x, y));
 
             F("tsql_add", a =>
             {

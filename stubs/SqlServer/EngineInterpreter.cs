@@ -58,6 +58,7 @@ namespace SqlServerStandIn
         public int LastError;
         public SqlError? CurrentError;
         int rowcountLimit, tableVarSeq, nesting;
+        string? identityInsert; // the table whose IDENTITY_INSERT is ON (real name)
         bool fmtOnly, disposed;
 
         public EngineConnection(Database db, bool system = false)
@@ -100,7 +101,7 @@ namespace SqlServerStandIn
                 try
                 {
                     foreach (var p in parameters)
-                        f.Vars[p.Name.StartsWith("@") ? p.Name : "@" + p.Name] = new Variable { Type = TypeOfKind(p.Kind), Value = Values.ToSqlite(p.Value) };
+                        f.Vars[p.Name.StartsWith("@") ? p.Name : "@" + p.Name] = new Variable { Type = TypeOfParam(p), Value = Values.ToSqlite(p.Value) };
                     RunText(sql, f, 0);
                     foreach (var p in parameters.Where(p => p.IsOutput))
                         buf.OutputParam(OutParam(p, f.Vars[p.Name.StartsWith("@") ? p.Name : "@" + p.Name].Value));
@@ -185,7 +186,7 @@ namespace SqlServerStandIn
             {
                 if (TranCount > 0) RollbackTran();
                 DropOwnTemps();
-                RowCount = 0; LastIdentity = null; LastError = 0; CurrentError = null; rowcountLimit = 0; fmtOnly = false;
+                RowCount = 0; LastIdentity = null; LastError = 0; CurrentError = null; rowcountLimit = 0; fmtOnly = false; identityInsert = null;
             }
             finally { ExitOthers(); db.Exit(this); }
         }
@@ -216,14 +217,20 @@ namespace SqlServerStandIn
             finally { db.Exit(this); }
         }
 
-        public void BulkInsert(string table, IReadOnlyList<string> columns, IEnumerable<object?[]> rows)
+        public void BulkInsert(string table, IReadOnlyList<string> columns, IEnumerable<object?[]> rows, bool keepNulls)
         {
             db.Enter(this);
             try
             {
-                var (real, _) = Resolve(table);
-                var sql = "INSERT INTO " + Catalog.Quote(real) + " (" + string.Join(", ", columns.Select(c => Catalog.Quote(Catalog.ParseName(c, out _)))) + ") VALUES (" +
-                          string.Join(", ", columns.Select((_, i) => "@" + i)) + ")";
+                var (real, temp) = Resolve(table);
+                var names = columns.Select(c => Catalog.ParseName(c, out _)).ToList();
+                // without KEEP_NULLS a null takes the column's default, as SQL Server does
+                var defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                if (!keepNulls)
+                    foreach (var r in db.Rows($"SELECT name, dflt_value FROM pragma_table_info(@0, '{(temp ? "temp" : "main")}') WHERE dflt_value IS NOT NULL", real))
+                        defaults[(string)r[0]!] = (string)r[1]!;
+                var sql = "INSERT INTO " + Catalog.Quote(real) + " (" + string.Join(", ", names.Select(Catalog.Quote)) + ") VALUES (" +
+                          string.Join(", ", names.Select((n, i) => defaults.TryGetValue(n, out var d) ? $"COALESCE(@{i}, ({d}))" : "@" + i)) + ")";
                 bool own = TranCount == 0;
                 if (own) db.NonQuery("BEGIN");
                 try
@@ -243,6 +250,9 @@ namespace SqlServerStandIn
             return (n, db.Scalar("SELECT 1 FROM sqlite_master WHERE type='table' AND name=@0 COLLATE NOCASE", n) == null &&
                        db.Scalar("SELECT 1 FROM sqlite_temp_master WHERE type='table' AND name=@0 COLLATE NOCASE", n) != null);
         }
+
+        static string TypeOfParam(Param p) =>
+            p.Kind == SqlKind.Decimal && p.Precision > 0 ? $"decimal({p.Precision},{p.Scale})" : TypeOfKind(p.Kind);
 
         static string TypeOfKind(SqlKind k) => k switch
         {
@@ -424,6 +434,10 @@ namespace SqlServerStandIn
                     if (ps.Options.HasFlag(SetOptions.FmtOnly)) fmtOnly = ps.IsOn;
                     return Flow.Normal;
 
+                case SetIdentityInsertStatement si:
+                    SetIdentityInsert(si, f);
+                    return Flow.Normal;
+
                 case SetOnOffStatement or SetTransactionIsolationLevelStatement or SetCommandStatement or SetTextSizeStatement or SetErrorLevelStatement:
                     return Flow.Normal;
 
@@ -557,7 +571,7 @@ namespace SqlServerStandIn
                             var col = ColumnOf(cd, f);
                             var text = "ALTER TABLE " + Catalog.Quote(table) + " ADD COLUMN " + Catalog.Quote(col.Name) + " " + col.Type +
                                        (col.Default != null ? " DEFAULT (" + col.Default + ")" : "") + (col.NotNull && col.Default != null ? " NOT NULL" : "") +
-                                       (Catalog.IsText(col.Type) ? " COLLATE TSQLCI" : "");
+                                       (Catalog.IsText(col.Type) ? " COLLATE TSQLCI" : Catalog.IsDate(col.Type) ? " COLLATE TSQLDATE" : "");
                             Run(f, text);
                         }
                         foreach (var k in at.Definition.TableConstraints.OfType<DefaultConstraintDefinition>())
@@ -746,33 +760,160 @@ namespace SqlServerStandIn
                 e.Expression is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers[^1].Value : "").ToArray();
         }
 
-        /// <summary>The T-SQL types of select-list expressions that SQLite cannot tell (CAST, variables, date functions).</summary>
-        static string?[]? Hints(QueryExpression q, Frame f)
+        /// <summary>The T-SQL types of select-list expressions that SQLite cannot tell (CAST, variables,
+        /// date functions, aggregates and ISNULL over the FROM tables' columns).</summary>
+        string?[]? Hints(QueryExpression q, Frame f)
         {
             while (q is BinaryQueryExpression b) q = b.FirstQueryExpression;
             if (q is QueryParenthesisExpression p) return Hints(p.QueryExpression, f);
-            if (q is not QuerySpecification qs || qs.SelectElements.Any(e => e is not SelectScalarExpression)) return null;
-            return qs.SelectElements.Cast<SelectScalarExpression>().Select(e => Hint(e.Expression, f)).ToArray();
+            if (q is not QuerySpecification qs) return null;
+            var tables = new List<(string alias, string real, bool temp)>();
+            var sources = new List<TableReference>();
+            if (qs.FromClause != null)
+                foreach (var t in qs.FromClause.TableReferences) { CollectTables(t, tables); Flatten(t, sources); }
+            var hints = new List<string?>();
+            foreach (var e in qs.SelectElements)
+            {
+                if (e is SelectScalarExpression se) hints.Add(Hint(se.Expression, f, tables));
+                else if (e is SelectStarExpression star && StarHints(star, sources, f) is { } more) hints.AddRange(more);
+                else return null;
+            }
+            return hints.ToArray();
         }
 
-        static string? Hint(ScalarExpression e, Frame f) => e switch
+        static void Flatten(TableReference t, List<TableReference> list)
         {
-            ParenthesisExpression p => Hint(p.Expression, f),
+            if (t is JoinTableReference j) { Flatten(j.FirstTableReference, list); Flatten(j.SecondTableReference, list); }
+            else if (t is JoinParenthesisTableReference jp) Flatten(jp.Join, list);
+            else list.Add(t);
+        }
+
+        /// <summary>The hints of the columns a `*` or `T.*` stands for: a derived table's own hints, none
+        /// for a table's columns (their declared types come with them); null when not known.</summary>
+        string?[]? StarHints(SelectStarExpression star, List<TableReference> sources, Frame f)
+        {
+            var qualifier = star.Qualifier?.Identifiers[^1].Value;
+            var hints = new List<string?>();
+            foreach (var t in sources)
+            {
+                string? alias = t is TableReferenceWithAlias a ? a.Alias?.Value : null;
+                if (t is NamedTableReference n) alias ??= n.SchemaObject.BaseIdentifier.Value;
+                if (qualifier != null && !string.Equals(qualifier, alias, StringComparison.OrdinalIgnoreCase)) continue;
+                if (t is QueryDerivedTable d && Hints(d.QueryExpression, f) is { } inner) hints.AddRange(inner);
+                else if (t is NamedTableReference nt && nt.SchemaObject.DatabaseIdentifier == null)
+                {
+                    var (real, temp) = Resolve(nt.SchemaObject.BaseIdentifier.Value);
+                    var count = Convert.ToInt32(db.Scalar($"SELECT COUNT(*) FROM pragma_table_info(@0, '{(temp ? "temp" : "main")}')", real));
+                    if (count == 0) return null;
+                    hints.AddRange(new string?[count]);
+                }
+                else return null;
+            }
+            return hints.Count > 0 ? hints.ToArray() : null;
+        }
+
+        void CollectTables(TableReference t, List<(string alias, string real, bool temp)> tables)
+        {
+            switch (t)
+            {
+                case JoinTableReference j: CollectTables(j.FirstTableReference, tables); CollectTables(j.SecondTableReference, tables); break;
+                case JoinParenthesisTableReference jp: CollectTables(jp.Join, tables); break;
+                case NamedTableReference n:
+                    var (real, temp) = Resolve(n.SchemaObject.BaseIdentifier.Value);
+                    tables.Add((n.Alias?.Value ?? n.SchemaObject.BaseIdentifier.Value, real, temp));
+                    break;
+            }
+        }
+
+        /// <summary>The declared T-SQL type of a column of the FROM tables, when one table has it.</summary>
+        string? DeclaredColumnType(ColumnReferenceExpression c, List<(string alias, string real, bool temp)> tables)
+        {
+            var ids = c.MultiPartIdentifier?.Identifiers;
+            if (ids == null || ids.Count == 0 || c.ColumnType != ColumnType.Regular) return null;
+            string col = ids[^1].Value, qualifier = ids.Count > 1 ? ids[^2].Value : "";
+            string? found = null;
+            foreach (var t in tables)
+            {
+                if (qualifier != "" && !qualifier.Equals(t.alias, StringComparison.OrdinalIgnoreCase)) continue;
+                var type = db.Scalar($"SELECT type FROM pragma_table_info(@0, '{(t.temp ? "temp" : "main")}') WHERE name = @1 COLLATE NOCASE", t.real, col) as string;
+                if (type == null) continue;
+                if (found != null) return null; // ambiguous
+                found = type == "INTEGER" ? db.Scalar("SELECT type FROM __identity WHERE tbl=@0", t.real) as string ?? "bigint" : type;
+            }
+            return found;
+        }
+
+        string? Hint(ScalarExpression e, Frame f, List<(string alias, string real, bool temp)> tables) => e switch
+        {
+            ParenthesisExpression p => Hint(p.Expression, f, tables),
             CastCall c => Rewriter.TypeName(c.DataType),
             ConvertCall c => Rewriter.TypeName(c.DataType),
             VariableReference v => f.Vars.TryGetValue(v.Name, out var x) ? x.Type : null,
-            CoalesceExpression c => c.Expressions.Select(x => Hint(x, f)).FirstOrDefault(h => h != null),
+            ColumnReferenceExpression c => DeclaredColumnType(c, tables),
+            IntegerLiteral => "int",
+            NumericLiteral n => $"decimal(38,{(n.Value.Contains('.') ? n.Value.Length - n.Value.IndexOf('.') - 1 : 0)})",
+            BinaryExpression b => ArithmeticType(Hint(b.FirstExpression, f, tables), Hint(b.SecondExpression, f, tables), b.BinaryExpressionType),
+            UnaryExpression u => Hint(u.Expression, f, tables),
+            CoalesceExpression c => c.Expressions.Select(x => Hint(x, f, tables)).FirstOrDefault(h => h != null),
             FunctionCall fc => fc.FunctionName.Value.ToUpperInvariant() switch
             {
                 "GETDATE" or "DATEADD" or "GETUTCDATE" or "SYSDATETIME" => "datetime",
-                "ISNULL" => fc.Parameters.Count > 0 ? Hint(fc.Parameters[0], f) : null,
+                "ISNULL" or "MAX" or "MIN" => fc.Parameters.Count > 0 ? Hint(fc.Parameters[0], f, tables) : null,
+                "SUM" or "AVG" => fc.Parameters.Count > 0 ? SumType(Hint(fc.Parameters[0], f, tables), fc.FunctionName.Value.Equals("AVG", StringComparison.OrdinalIgnoreCase)) : null,
                 "COUNT" or "LEN" or "CHARINDEX" or "DATEDIFF" or "DATEPART" or "YEAR" or "MONTH" or "DAY" or "DATALENGTH" => "int",
                 "ROW_NUMBER" or "RANK" or "DENSE_RANK" or "COUNT_BIG" => "bigint",
                 "NEWID" => "uniqueidentifier",
+                "SCOPE_IDENTITY" or "IDENT_CURRENT" => "decimal(38,0)",
+                _ => null,
+            },
+            GlobalVariableExpression g => g.Name.ToUpperInvariant() switch
+            {
+                "@@IDENTITY" => "decimal(38,0)",
+                "@@ROWCOUNT" or "@@TRANCOUNT" or "@@ERROR" or "@@FETCH_STATUS" or "@@SPID" => "int",
                 _ => null,
             },
             _ => null,
         };
+
+        /// <summary>The type of a + b, a - b, a * b, a / b when both sides' types are known and numeric
+        /// (or datetime plus or minus a number); text and unknown sides are left to the values.</summary>
+        static string? ArithmeticType(string? a, string? b, BinaryExpressionType op)
+        {
+            if (a == null || b == null) return null;
+            var ka = Values.KindOf(a, out _, out byte sa);
+            var kb = Values.KindOf(b, out _, out byte sb);
+            if (ka == SqlKind.NVarChar || kb == SqlKind.NVarChar || ka == SqlKind.VarBinary || kb == SqlKind.VarBinary) return null;
+            if (ka == SqlKind.DateTime || kb == SqlKind.DateTime)
+                return op is BinaryExpressionType.Add or BinaryExpressionType.Subtract && !(ka == SqlKind.DateTime && kb == SqlKind.DateTime) ? "datetime" : null;
+            if (ka == SqlKind.Float || kb == SqlKind.Float) return "float";
+            if (ka == SqlKind.Decimal || kb == SqlKind.Decimal)
+            {
+                int scale = op switch
+                {
+                    BinaryExpressionType.Multiply => sa + sb,
+                    BinaryExpressionType.Divide => Math.Max(6, sa + sb),
+                    _ => Math.Max(sa, sb),
+                };
+                return $"decimal(38,{Math.Min(scale, 38)})";
+            }
+            return ka == SqlKind.BigInt || kb == SqlKind.BigInt ? "bigint" : "int";
+        }
+
+        /// <summary>SUM and AVG: int stays int, bigint bigint, decimal(p,s) becomes decimal(38,s)
+        /// (AVG: at least 6 decimals), float float.</summary>
+        static string? SumType(string? arg, bool avg)
+        {
+            if (arg == null) return null;
+            var kind = Values.KindOf(arg, out _, out byte scale);
+            return kind switch
+            {
+                SqlKind.Int or SqlKind.Bit => "int",
+                SqlKind.BigInt => "bigint",
+                SqlKind.Decimal => $"decimal(38,{(avg ? Math.Max((int)scale, 6) : scale)})",
+                SqlKind.Float => "float",
+                _ => null,
+            };
+        }
 
         void SelectInto(SelectStatement s, Frame f)
         {
@@ -793,7 +934,7 @@ namespace SqlServerStandIn
                 var c = new ColDef { Name = name, Type = decl ?? (hints != null && i < hints.Length ? hints[i] : null) ?? "" };
                 if (decl == "INTEGER")
                 {
-                    c.Type = db.IdentityType(meta.Names[i]);
+                    c.Type = db.IdentityType(meta.Names[i], meta.Tables[i]);
                     c.Identity = single && !cols.Any(x => x.Identity);
                 }
                 cols.Add(c);
@@ -815,11 +956,39 @@ namespace SqlServerStandIn
             f.Sink.Done(r.Changes);
         }
 
+        /// <summary>SET IDENTITY_INSERT T ON|OFF: on for one table of the connection at a time.</summary>
+        void SetIdentityInsert(SetIdentityInsertStatement si, Frame f)
+        {
+            if (si.Table.DatabaseIdentifier != null) return; // another database's table: not tracked
+            var real = RW(f).RealName(si.Table);
+            string name = si.Table.BaseIdentifier.Value;
+            if (db.Scalar("SELECT col FROM __identity WHERE tbl = @0", real) == null)
+            {
+                if (db.Scalar("SELECT 1 FROM sqlite_master WHERE type='table' AND name=@0 COLLATE NOCASE UNION ALL SELECT 1 FROM sqlite_temp_master WHERE type='table' AND name=@0 COLLATE NOCASE", real) == null)
+                    throw new SqlError(208, $"Invalid object name '{name}'.");
+                throw new SqlError(8106, $"Table '{name}' does not have the identity property. Cannot perform SET operation.");
+            }
+            bool same = string.Equals(identityInsert, real, StringComparison.OrdinalIgnoreCase);
+            if (si.IsOn && identityInsert != null && !same)
+                throw new SqlError(8107, $"IDENTITY_INSERT is already ON for table '{Catalog.DisplayName(identityInsert)}'. Cannot perform SET operation for table '{name}'.");
+            if (si.IsOn) identityInsert = real;
+            else if (same) identityInsert = null;
+        }
+
         void ExecInsert(InsertStatement ins, Frame f)
         {
             if (fmtOnly) return;
             var rw = RW(f);
             var spec = ins.InsertSpecification;
+            // an identity column takes an explicit value only while IDENTITY_INSERT is ON for its table
+            if (spec.Target is NamedTableReference target && target.SchemaObject.DatabaseIdentifier == null && spec.Columns.Count > 0)
+            {
+                var real = rw.RealName(target.SchemaObject);
+                if (!string.Equals(identityInsert, real, StringComparison.OrdinalIgnoreCase)
+                    && db.Scalar("SELECT col FROM __identity WHERE tbl = @0", real) is string idCol
+                    && spec.Columns.Any(c => c.MultiPartIdentifier != null && string.Equals(c.MultiPartIdentifier.Identifiers[^1].Value, idCol, StringComparison.OrdinalIgnoreCase)))
+                    throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{target.SchemaObject.BaseIdentifier.Value}' when IDENTITY_INSERT is set to OFF.");
+            }
             Database.Result r;
             if (spec.InsertSource is ExecuteInsertSource eis)
             {

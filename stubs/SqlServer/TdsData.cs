@@ -293,7 +293,7 @@ namespace SqlServerStandIn
                     if (d.Length == 4)
                         return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(d, 0)).AddMinutes(BitConverter.ToUInt16(d, 2));
                     return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(d, 0))
-                        .AddTicks((long)Math.Round(BitConverter.ToUInt32(d, 4) * (TimeSpan.TicksPerSecond / 300.0)));
+                        .AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, 4) * 10 / 3.0)); // to the nearest millisecond, as stored
                 case 0x37: case 0x3F: case 0x6A: case 0x6C:
                     var m = new byte[16];
                     Array.Copy(d, 1, m, 0, Math.Min(16, d.Length - 1));

@@ -18,6 +18,7 @@ namespace SqlServerStandIn
             @"^\s*select\s+@@trancount\s*;\s*SET\s+FMTONLY\s+ON\s+select\s+\*\s+from\s+(.+?)\s+SET\s+FMTONLY\s+OFF",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         static readonly Regex InsertBulk = new Regex(@"^\s*insert\s+bulk\s+(.+?)\s*\(", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        static readonly Regex KeepNulls = new Regex(@"\)\s*with\s*\([^)]*\bKEEP_NULLS\b", RegexOptions.IgnoreCase);
         static readonly Regex NamePart = new Regex(@"\[((?:[^\]]|\]\])*)\]|""([^""]*)""|([^.\s\[\]""]+)");
 
         readonly TcpClient client;
@@ -28,6 +29,7 @@ namespace SqlServerStandIn
         int packetSize = 4096;
         long tranId, lastTranId;
         string? bulkTable;
+        bool bulkKeepNulls;
 
         public TdsSession(TcpClient client, IEngine engine)
         {
@@ -52,7 +54,7 @@ namespace SqlServerStandIn
                     {
                         try
                         {
-                            if ((status & 0x08) != 0) conn.Reset();      // pooled connection reused
+                            if ((status & 0x08) != 0) { conn.Reset(); tranId = 0; } // pooled connection reused: its transaction is gone
                             switch (type)
                             {
                                 case 0x01: Batch(new TdsReader(msg), w); break;
@@ -176,7 +178,7 @@ namespace SqlServerStandIn
             var sink = new TdsSink(w, false, "");
             Match m;
             if ((m = BulkMetaQuery.Match(sql)).Success) Run(sink, () => BulkMetadata(LastPart(m.Groups[1].Value), sink));
-            else if ((m = InsertBulk.Match(sql)).Success) bulkTable = LastPart(m.Groups[1].Value);
+            else if ((m = InsertBulk.Match(sql)).Success) { bulkTable = LastPart(m.Groups[1].Value); bulkKeepNulls = KeepNulls.IsMatch(sql); }
             else Run(sink, () => conn!.ExecuteBatch(sql, Array.Empty<Param>(), sink));
             SyncTransaction(w, 0);
             sink.Finish(0xFD, false);
@@ -199,7 +201,7 @@ namespace SqlServerStandIn
                     var t = TdsTypes.ReadTypeInfo(r);
                     object? value = TdsTypes.ReadValue(r, t);
                     if (status == 0x02) continue; // an input left at the procedure's default: not passed
-                    ps.Add(new Param { Name = pname, Kind = TdsTypes.KindOf(t), Value = value, IsOutput = (status & 1) != 0 });
+                    ps.Add(new Param { Name = pname, Kind = TdsTypes.KindOf(t), Value = value, IsOutput = (status & 1) != 0, Precision = t.Precision, Scale = t.Scale });
                     types.Add(t);
                 }
                 bool last = r.End;
@@ -324,7 +326,7 @@ namespace SqlServerStandIn
                     for (int i = 0; i < n; i++) row[i] = TdsTypes.ReadValue(r, types[i]);
                     rows.Add(row);
                 }
-                conn!.BulkInsert(bulkTable, names, rows);
+                conn!.BulkInsert(bulkTable, names, rows, bulkKeepNulls);
                 sink.Done(rows.Count);
             });
             SyncTransaction(w, 0);
