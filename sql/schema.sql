@@ -735,7 +735,7 @@ BEGIN
 
     SET @run = N'SELECT ' + @distinct + N'TOP (@take) ' + @SelecColumn + N' FROM ' + @MainTableJoin
              + CASE WHEN @where = N'' THEN N' WHERE ' ELSE @where + N' AND ' END
-             + @PrimaryKey + N' NOT IN (SELECT TOP (@skip) ' + @PrimaryKey + N' FROM ' + @MainTableJoin + @where
+             + @PrimaryKey + N' NOT IN (SELECT ' + @distinct + N'TOP (@skip) ' + @PrimaryKey + N' FROM ' + @MainTableJoin + @where
              + N' ORDER BY ' + @order + N') ORDER BY ' + @order
     EXEC sp_executesql @run, N'@take int, @skip int', @take = @take, @skip = @skip
     RETURN 1

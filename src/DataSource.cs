@@ -356,8 +356,8 @@ namespace BelleRia
 
 
             // Greedy match, so the filter extends to the last ORDER BY and can include ORDER BY
-            // clauses inside subqueries.
-            r = new System.Text.RegularExpressions.Regex(@"(?<=\s+WHERE\s+)(\s|\S)*(?=\s+ORDER\s+BY\s+)",
+            // clauses inside subqueries; with no ORDER BY it runs to the end of the text.
+            r = new System.Text.RegularExpressions.Regex(@"(?<=\s+WHERE\s+)((\s|\S)*(?=\s+ORDER\s+BY\s+)|(\s|\S)*$)",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             _whereCondition = r.Match(selectSql).Value;
 

@@ -69,6 +69,7 @@ namespace BelleRia.Base
             }
 
             ReturnCode rc = DataSource.Execute(sql, Parameters);
+            _parameters = new ParameterList();
             if (rc.Code < 0)
             {
                 logger.LogMessage(TableName + " " + operatorType + " 失败：" + rc.Summary);

@@ -744,7 +744,7 @@ namespace BelleRia.Matrix
                 // The inner query joins the cells that share a (RowNum, ColumnNum) with ','. The
                 // outer query joins a row's cells with '^'. STUFF(...,1,1,'') removes the leading
                 // separator, for example "^a^b" becomes "a^b".
-                sql = @"SELECT RowNum,VStr=(STUFF(( SELECT '^' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = A.RowNum FOR XML PATH('')), 1, 1, ''))
+                sql = @"SELECT RowNum,VStr=(STUFF(( SELECT '^' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = A.RowNum ORDER BY ColumnNum FOR XML PATH('')), 1, 1, ''))
                         FROM(
 	                        SELECT RowNum,ColumnNum,ValueStr = (STUFF(( SELECT ',' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = T.RowNum AND ColumnNum = T.ColumnNum FOR XML PATH('')), 1, 1, ''))
 	                        FROM System_MatrixFinalInfo AS T

@@ -109,9 +109,9 @@ namespace BelleRia.Tests
                     + "{DID:'d27c1',RowNum:1,ColumnNum:1,LatticeValue:'财务部',KeyID:'K1',Code:'D01',Name:'财务'}]}", (int)OpType.MatrixData);
                 string empty = h.OpMatrix("{MID:'d27',F:[]}", (int)OpType.MatrixData);
                 DataTable t = h.GetMatrixTable("d27");
-                // GetMatrixTable's FOR XML has no ORDER BY: rows and cells are compared unordered.
+                // GetMatrixTable's rows have no ORDER BY: rows are compared unordered, cells in column order.
                 string table = string.Join(",", t.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) + " "
-                    + string.Join(" | ", t.Rows.Cast<DataRow>().Select(x => string.Join(" ", x.ItemArray.Select(v => v.ToString()).OrderBy(v => v, StringComparer.Ordinal))).OrderBy(v => v, StringComparer.Ordinal));
+                    + string.Join(" | ", t.Rows.Cast<DataRow>().Select(x => string.Join(" ", x.ItemArray)).OrderBy(v => v, StringComparer.Ordinal));
                 return new[] { renamed, kept, saved, empty, h.GetMatrix("d27"), table };
             });
             JObject k = JObject.Parse(r[1]), after = JObject.Parse(r[4]);
@@ -120,7 +120,7 @@ namespace BelleRia.Tests
             Assert.Equal("更新矩阵数据成功 没有要保存的矩阵数据", r[2] + " " + r[3]);
             Assert.Equal("1/1/d27c1/财务部/K1/D01/财务 1/2/d27r1/张三/u1/E1/张三 2/1/d27c1/人事部/K2/D02/人事 2/2/d27r1/王五/u3/E3/王五",
                 string.Join(" ", after["F"].Select(f => string.Join("/", f["RowNum"], f["ColumnNum"], f["DID"], f["LatticeValue"], f["KeyID"], f["Code"], f["Name"]))));
-            Assert.Equal("第1列,第2列 人事部§K2§D02§人事 王五§u3§E3§王五 | 张三§u1§E1§张三 财务部§K1§D01§财务", r[5]);
+            Assert.Equal("第1列,第2列 人事部§K2§D02§人事 王五§u3§E3§王五 | 财务部§K1§D01§财务 张三§u1§E1§张三", r[5]);
         }
 
         [Fact]
