@@ -266,6 +266,7 @@ namespace BelleRia.Base
                 {
                     byteArray = StreamToBytes(respStream);
                 }
+                webResp.Close();
 
             }
             catch (Exception ex)
@@ -329,13 +330,16 @@ namespace BelleRia.Base
                     Bitmap bt = new Bitmap(img);
                     bt.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
+                else
+                {
+                    return false;
+                }
 
 
             }
             catch (Exception ex)
             {
-                // Any failure, including one from Get, which rethrows, gives false. True is
-                // returned even when no image was saved because both attempts returned null.
+                // Any failure, including one from Get, which rethrows, gives false.
                 return false;
             }
             return true;

@@ -3,7 +3,8 @@
 // HttpHelper.CreateSaveQRCodeNew makes:
 //   GET  /cgi-bin/token?...                     a new token: {"access_token":"...","expires_in":7200}
 //   POST /wxa/getwxacodeunlimit?access_token=T  for a T it issued, a PNG of a QR code holding
-//        "page?scene" of the posted JSON; for any other T, {"errcode":40001,"errmsg":"..."}.
+//        "page?scene" of the posted JSON; for any other T, {"errcode":40001,"errmsg":"..."},
+//        and for a scene over 32 characters, {"errcode":40169,"errmsg":"..."}.
 // It keeps the tokens it issued and the token, page and scene of every code request.
 using System;
 using System.Collections.Generic;
@@ -96,7 +97,11 @@ namespace Weixin
                     CodeRequests.Add(new[] { token, page, scene });
                     known = Issued.Contains(token);
                 }
-                if (known)
+                if (scene != null && scene.Length > 32)
+                {
+                    Write(context, "application/json", Encoding.UTF8.GetBytes("{\"errcode\":40169,\"errmsg\":\"invalid length for scene\"}"));
+                }
+                else if (known)
                 {
                     byte[] png = PngByteQRCodeHelper.GetQRCode(page + "?" + scene, QRCodeGenerator.ECCLevel.M, 8);
                     Write(context, "image/png", png);

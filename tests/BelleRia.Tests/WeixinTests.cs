@@ -1,6 +1,7 @@
 using System.Configuration;
 using System.Drawing;
 using System.IO;
+using System.Threading.Tasks;
 using BelleRia.Base;
 using Weixin;
 using Xunit;
@@ -17,6 +18,7 @@ namespace BelleRia.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "qr-" + System.Guid.NewGuid().ToString("N") + ".jpg");
             Assert.True(HttpHelper.CreateSaveQRCodeNew(path, page, scene));
+            Assert.True(File.Exists(path));
             return path;
         }
 
@@ -49,6 +51,22 @@ namespace BelleRia.Tests
                 Assert.Equal("expired", stub.CodeRequests[0][0]);
                 Assert.Equal("stub-token-1", stub.CodeRequests[1][0]);
                 Assert.Equal("stub-token-1", HttpHelper.ACCESS_TOKEN);
+            }
+        }
+
+        [Fact]
+        public void CodesInARowAreAllSavedAndARefusedSceneAnswersFalse()
+        {
+            HttpHelper.ACCESS_TOKEN = null;
+            using (WeixinStub stub = new WeixinStub(ConfigurationManager.AppSettings["WeixinApiUrl"]))
+            {
+                Task<string[]> three = Task.Run(() => new[] { Save(stub, "pages/Order/Detail", "id=7001"), Save(stub, "pages/Shop/Index", "sid=88&ch=vx"), Save(stub, "pages/Home/Home", "b=2") });
+                Assert.True(three.Wait(20000), "three codes in a row did not finish");
+                foreach (string saved in three.Result)
+                    File.Delete(saved);
+                string path = Path.Combine(Path.GetTempPath(), "qr-" + System.Guid.NewGuid().ToString("N") + ".jpg");
+                Assert.False(HttpHelper.CreateSaveQRCodeNew(path, "pages/Home/Home", new string('s', 33)));
+                Assert.False(File.Exists(path));
             }
         }
     }
