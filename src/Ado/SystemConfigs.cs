@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.SqlClient;
 using BelleRia.Base;
@@ -24,12 +25,19 @@ namespace BelleRia.Ado
         }
 
         /// <summary>
-        /// 指定数据库的配置，无记录时为 null
+        /// 指定数据库的配置，无记录或读取失败（如连接不上）时为 null
         /// </summary>
         public SystemConfigsEntity GetSystemConfigsByDB(string connStr)
         {
             DataTable dt = new DataTable();
-            DataSource.Query(new SqlConnection(connStr), "SELECT TOP 1 IsMainDB,DBPartitionID FROM System_Configs", null, dt);
+            try
+            {
+                DataSource.Query(new SqlConnection(connStr), "SELECT TOP 1 IsMainDB,DBPartitionID FROM System_Configs", null, dt);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             if (dt.Rows.Count == 0)
             {
                 return null;

@@ -1122,9 +1122,8 @@ namespace BelleRia.Base
                     return returnCode;
                 }
             }
-            // This overload passes no precinctID, so precinctID 0 is used. GetSyncSql then filters
-            // the config on PrecinctID=0, not on the precinct being synced.
-            returnCode = InsertDataToTempIdentity(connFrom, connTo, "Wygl_System_SubPrecinctConfig");
+            // The config of the precinct being synced (precinctID 0 when IsWappay is not 0).
+            returnCode = InsertDataToTempIdentity(connFrom, connTo, "Wygl_System_SubPrecinctConfig", precinctID);
             if (returnCode.Code != 1)
             {
                 return returnCode;
@@ -1808,8 +1807,8 @@ namespace BelleRia.Base
 
         /// <summary>
         /// Copies tax settings to one branch. The branch flag is taken first; Code below 0 means
-        /// busy or error, and then the method returns without touching the branch. An exception
-        /// while the connections are being created returns before the flag is released.
+        /// busy or error, and then the method returns without touching the branch. Every exit
+        /// after the flag is taken releases it.
         /// </summary>
         public ReturnCode DataSyncOneServerTax(string connectStr, long userID, long dbID)
         {
@@ -1835,6 +1834,7 @@ namespace BelleRia.Base
             {
                 err = e;
                 DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "连接分区数据库服务器失败！", err);
+                StopDataSyncFromSub(connectStr);
                 returnCode.Code = 0;
                 returnCode.Summary = err.Message;
                 return returnCode;
@@ -1843,6 +1843,7 @@ namespace BelleRia.Base
             //判断两个服务器是否为同一个服务器
             if (conn.DataSource == connAct.DataSource && conn.Database == connAct.Database)
             {
+                StopDataSyncFromSub(connectStr);
                 returnCode.Code = 1;
                 return returnCode;
             }
@@ -1944,6 +1945,7 @@ namespace BelleRia.Base
             {
                 err = e;
                 DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "连接分区数据库服务器失败！", err);
+                StopDataSyncFromSub(connectStr);
                 returnCode.Code = 0;
                 returnCode.Summary = err.Message;
                 return returnCode;
@@ -1952,6 +1954,7 @@ namespace BelleRia.Base
             //判断两个服务器是否为同一个服务器
             if (conn.DataSource == connAct.DataSource && conn.Database == connAct.Database)
             {
+                StopDataSyncFromSub(connectStr);
                 returnCode.Code = 1;
                 return returnCode;
             }

@@ -218,11 +218,18 @@ namespace BelleRia.Tests
         {
             Precincts();
             Config(B2, 0, 3, "Stoped", null, DateTime.Now);   // not due: synced today
+            Row(B1, "Wygl_System_SubPrecinctConfig", "ID,PrecinctID", 8161L, 0L);
+            Row(B1, "Wygl_System_SubPrecinctConfig", "ID,PrecinctID", 8162L, 8101L);
+            Db.Execute("Main", "DELETE FROM Wygl_System_SubPrecinctConfig WHERE ID IN (8161, 8162)");
+            // an unreachable entry before the branches is skipped
+            Db.Execute("Main", "INSERT INTO System_ParamValue (ParamTypeID, ParamValueID, ParamValueName, ParamValue, OrderID) VALUES (90100585, 9, N'不可达', @p0, 1)",
+                Db.Encrypt("Server=127.0.0.1,1;Database=Nowhere;User ID=sa;Password=x;Connect Timeout=3"));
             long mark = Mark("Main");
 
             Assert.Equal(3, Web.Get("/Sync/Precinct.aspx", () => new DBDataSync().DateSyncFromAllSubServer(7L)));
 
             Assert.Equal("8101;8102", Q("Main", Houses));
+            Assert.Equal("8162|8101", Q("Main", "SELECT ID, PrecinctID FROM Wygl_System_SubPrecinctConfig WHERE ID IN (8161, 8162)"));
             Assert.Equal("1|1|张三|1|8101", Q("Main", "SELECT (SELECT COUNT(*) FROM CRM_RoomInfo WHERE ID = 8111), (SELECT COUNT(*) FROM Wygl_Res_Precinct WHERE ID = 8121), "
                 + "(SELECT CustomerName FROM Wygl_Tenement_CustomerInfo WHERE ID = 8141), (SELECT COUNT(*) FROM Wygl_Tenement_IndividualInfo WHERE ID = 8151), "
                 + "(SELECT HouseID FROM CRM_OperatorHouse WHERE OperatorCode = 8401 AND HouseID > 8100 AND HouseID < 8300)"));
@@ -342,6 +349,10 @@ namespace BelleRia.Tests
                 Db.Execute(b, "DELETE FROM System_Area WHERE ID = 8502");
 
             Assert.Equal("2 2", Web.Get("/Sync/Tax.aspx", () => new DBDataSync().DataSyncTaxSetting(7L) + " " + new DBDataSync().DataSyncNationalCity(7L)));
+            // aimed at the main database itself: nothing to copy, and its flag is released
+            Assert.Equal("1| 1|", Web.Get("/Sync/Tax.aspx", () => Code(new DBDataSync().DataSyncOneServerTax(Db.ConnectionString("Main"), 7L, 1L)) + " "
+                + Code(new DBDataSync().DataSyncOneServerNationalCity(Db.ConnectionString("Main"), 7L, 1L))));
+            Assert.Equal("Stoped", Q("Main", "SELECT DataSyncState FROM System_Configs"));
 
             Assert.Equal("增值税|0.06|深圳|Stoped", Q(B1, "SELECT t.TaxName, t.TaxRate, a.AreaName, c.DataSyncState FROM Wygl_System_TaxSetting t, System_Area a, System_Configs c WHERE t.ID = 8501 AND a.ID = 8502"));
             Assert.Equal("增值税|0.06|深圳|Stoped", Q(B2, "SELECT t.TaxName, t.TaxRate, a.AreaName, c.DataSyncState FROM Wygl_System_TaxSetting t, System_Area a, System_Configs c WHERE t.ID = 8501 AND a.ID = 8502"));
