@@ -13,6 +13,7 @@ namespace BelleRia.Tests
     public class SyncTests : IDisposable
     {
         private const string B1 = "SyncBranch1", B2 = "SyncBranch2", Hub = "SyncHub";
+        private const string Unreachable = "Server=127.0.0.1,1;Database=Nowhere;User ID=sa;Password=x;Connect Timeout=3";
         private readonly DataTable savedParams, savedConfigs;
 
         // Main lists itself (ID 1) and the two branches; each database has its System_Configs row.
@@ -153,7 +154,7 @@ namespace BelleRia.Tests
             try
             {
                 result = Web.Get("/Sync/System.aspx", () =>
-                    Code(new DBDataSync().DataSyncOneServer("Server=127.0.0.1,1;Database=Nowhere;User ID=sa;Password=x;Connect Timeout=3", "0", 7L)).Split('|')[0] + " "
+                    Code(new DBDataSync().DataSyncOneServer(Unreachable, "0", 7L)).Split('|')[0] + " "
                     + Code(new DBDataSync().DataSyncOneServer(Db.ConnectionString("SyncBranch2"), "1050", 7L)));
             }
             finally
@@ -223,7 +224,7 @@ namespace BelleRia.Tests
             Db.Execute("Main", "DELETE FROM Wygl_System_SubPrecinctConfig WHERE ID IN (8161, 8162)");
             // an unreachable entry before the branches is skipped
             Db.Execute("Main", "INSERT INTO System_ParamValue (ParamTypeID, ParamValueID, ParamValueName, ParamValue, OrderID) VALUES (90100585, 9, N'不可达', @p0, 1)",
-                Db.Encrypt("Server=127.0.0.1,1;Database=Nowhere;User ID=sa;Password=x;Connect Timeout=3"));
+                Db.Encrypt(Unreachable));
             long mark = Mark("Main");
 
             Assert.Equal(3, Web.Get("/Sync/Precinct.aspx", () => new DBDataSync().DateSyncFromAllSubServer(7L)));

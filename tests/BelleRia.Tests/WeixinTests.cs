@@ -14,9 +14,14 @@ namespace BelleRia.Tests
     /// </summary>
     public class WeixinTests
     {
+        private static string NewPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "qr-" + System.Guid.NewGuid().ToString("N") + ".jpg");
+        }
+
         private static string Save(WeixinStub stub, string page, string scene)
         {
-            string path = Path.Combine(Path.GetTempPath(), "qr-" + System.Guid.NewGuid().ToString("N") + ".jpg");
+            string path = NewPath();
             Assert.True(HttpHelper.CreateSaveQRCodeNew(path, page, scene));
             Assert.True(File.Exists(path));
             return path;
@@ -64,7 +69,7 @@ namespace BelleRia.Tests
                 Assert.True(three.Wait(20000), "three codes in a row did not finish");
                 foreach (string saved in three.Result)
                     File.Delete(saved);
-                string path = Path.Combine(Path.GetTempPath(), "qr-" + System.Guid.NewGuid().ToString("N") + ".jpg");
+                string path = NewPath();
                 Assert.False(HttpHelper.CreateSaveQRCodeNew(path, "pages/Home/Home", new string('s', 33)));
                 Assert.False(File.Exists(path));
             }
