@@ -103,9 +103,7 @@ namespace BelleRia
         public static ReturnCode Query(string commandText, string primaryKey, int CurrentPage, int PageSize,
                                        out DataTable dt, out int TotalCount)
         {
-            // Parts that are missing from the SELECT come back as empty strings; for example, a
-            // query without a WHERE clause yields an empty MainTableJoin as well, because that
-            // pattern requires a following WHERE.
+            // Parts that are missing from the SELECT come back as empty strings.
             SqlTextPart sqlText = new SqlTextPart(commandText);
 
             string ProcedureName = "System_QueryByPage_SelectTopNotIn";
@@ -349,8 +347,8 @@ namespace BelleRia
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             _selecColumn = r.Match(selectSql).Value;
 
-            // Source text runs up to the first WHERE; with no WHERE it is empty.
-            r = new System.Text.RegularExpressions.Regex(@"(?<=\s+FROM\s+)(\s|\S)*?(?=\s+WHERE\s+)",
+            // Source text runs up to the first WHERE; with no WHERE, up to the ORDER BY or the end.
+            r = new System.Text.RegularExpressions.Regex(@"(?<=\s+FROM\s+)(\s|\S)*?(?=\s+WHERE\s+|\s+ORDER\s+BY\s+|\s*$)",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             _mainTableJoin = r.Match(selectSql).Value;
 

@@ -133,12 +133,12 @@ END";
             Db.Execute("Main", "CREATE TABLE Page4 (ID int, Name nvarchar(20))");
             for (int i = 1; i <= 7; i++)
                 Db.Execute("Main", "INSERT INTO Page4 (ID, Name) VALUES (@p0, @p1)", i, "名" + i);
-            Assert.Equal("7:4,5,6 7:4,5,6 7:4,5,6 7:4,5,6 7:7 7:4,3,2 -:4,5,6 -:7 5:3,4,5 5:3,4,5 6:5,6,7", Web.Get("/Page.aspx", () =>
+            Assert.Equal("7:4,5,6 7:4,5,6 7:4,5,6 7:4,5,6 7:7 7:4,3,2 -:4,5,6 -:7 5:3,4,5 5:3,4,5 6:5,6,7 7:4,5,6", Web.Get("/Page.aspx", () =>
             {
                 const string sql = "SELECT ID, Name FROM Page4 WHERE ID > 0 ORDER BY ID";
                 const string unordered = "SELECT ID, Name FROM Page4 WHERE ID > 2";
-                DataTable byProc, topNotIn, unique, rowCount, last, desc, common, commonLast, noOrder, noOrderRowCount, repeated;
-                int t1, t2, t3, t4, t5, t6, t7, t8;
+                DataTable byProc, topNotIn, unique, rowCount, last, desc, common, commonLast, noOrder, noOrderRowCount, repeated, noWhere;
+                int t1, t2, t3, t4, t5, t6, t7, t8, t9;
                 DataSource.Query(sql, 2, 3, out byProc, out t1);
                 DataSource.Query(sql, "ID", 2, 3, out topNotIn, out t2);
                 DataSource.Query(sql, 1, "ID", 2, 3, out unique, out t3);
@@ -151,8 +151,9 @@ END";
                 DataSource.Query(unordered, "ID", "ASC", 1, 3, out noOrderRowCount, out t7);
                 // Each key k is repeated k-1 times by the join; the unique pages skip distinct keys.
                 DataSource.Query("SELECT Page4.ID FROM Page4 JOIN Page4 AS P2 ON P2.ID < Page4.ID WHERE Page4.ID > 0", 1, "Page4.ID", 2, 3, out repeated, out t8);
+                DataSource.Query("SELECT ID, Name FROM Page4 ORDER BY ID", "ID", 2, 3, out noWhere, out t9);
                 return string.Join(" ", Ids(byProc, t1), Ids(topNotIn, t2), Ids(unique, t3), Ids(rowCount, t4), Ids(last, t5),
-                    Ids(desc, t5), Ids(common, 0).Replace("0:", "-:"), Ids(commonLast, 0).Replace("0:", "-:"), Ids(noOrder, t6), Ids(noOrderRowCount, t7), Ids(repeated, t8));
+                    Ids(desc, t5), Ids(common, 0).Replace("0:", "-:"), Ids(commonLast, 0).Replace("0:", "-:"), Ids(noOrder, t6), Ids(noOrderRowCount, t7), Ids(repeated, t8), Ids(noWhere, t9));
             }));
         }
 
