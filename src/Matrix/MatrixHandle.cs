@@ -75,11 +75,11 @@ namespace BelleRia.Matrix
                 {
                     // When the requested result column does not exist, that condition set adds
                     // nothing instead of failing.
-                    if (m.TitleInfo.Select("Name='" + msM.R + "'").Length > 0)
+                    if (m.TitleInfo.Select("Name='" + msM.R?.Replace("'", "''") + "'").Length > 0)
                     {
                         sda = new SqlDataAdapter("", con);
                         sda.SelectCommand.Parameters.AddWithValue("@MID", m.MID ?? "");
-                        sda.SelectCommand.Parameters.AddWithValue("@ResultDID", m.TitleInfo.Select("Name='" + msM.R + "'")[0]["DID"].ToString());
+                        sda.SelectCommand.Parameters.AddWithValue("@ResultDID", m.TitleInfo.Select("Name='" + msM.R?.Replace("'", "''") + "'")[0]["DID"].ToString());
                         sql = @"SELECT * FROM System_MatrixFinalInfo
                             WHERE MID=@MID
                             AND RowNum IN (" + GetSqlToFindRowNum(cObj, m.MID, m.TitleInfo, sda.SelectCommand.Parameters) + @") 
@@ -744,9 +744,9 @@ namespace BelleRia.Matrix
                 // The inner query joins the cells that share a (RowNum, ColumnNum) with ','. The
                 // outer query joins a row's cells with '^'. STUFF(...,1,1,'') removes the leading
                 // separator, for example "^a^b" becomes "a^b".
-                sql = @"SELECT RowNum,VStr=(STUFF(( SELECT '^' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = A.RowNum ORDER BY ColumnNum FOR XML PATH('')), 1, 1, ''))
+                sql = @"SELECT RowNum,VStr=(STUFF(( SELECT '^' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = A.RowNum ORDER BY ColumnNum FOR XML PATH(''), TYPE).value('.', 'NVARCHAR(MAX)'), 1, 1, ''))
                         FROM(
-	                        SELECT RowNum,ColumnNum,ValueStr = (STUFF(( SELECT ',' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = T.RowNum AND ColumnNum = T.ColumnNum FOR XML PATH('')), 1, 1, ''))
+	                        SELECT RowNum,ColumnNum,ValueStr = (STUFF(( SELECT ',' + (LatticeValue+'§'+KeyID+'§'+Code+'§'+Name) FROM System_MatrixFinalInfo WHERE MID=@MID AND RowNum = T.RowNum AND ColumnNum = T.ColumnNum FOR XML PATH(''), TYPE).value('.', 'NVARCHAR(MAX)'), 1, 1, ''))
 	                        FROM System_MatrixFinalInfo AS T
 	                        WHERE MID=@MID
 	                        GROUP BY RowNum,ColumnNum
@@ -933,10 +933,10 @@ namespace BelleRia.Matrix
                 string subCondition_DID = "";
                 // A condition name that matches no column leaves DID as "", so that clause cannot
                 // count toward the row and the row never reaches the required total.
-                if (titleInfo.Select("Name='" + subCondition[0] + "'") != null
-                        && titleInfo.Select("Name='" + subCondition[0] + "'").Length > 0)
+                if (titleInfo.Select("Name='" + subCondition[0].Replace("'", "''") + "'") != null
+                        && titleInfo.Select("Name='" + subCondition[0].Replace("'", "''") + "'").Length > 0)
                 {
-                    subCondition_DID = titleInfo.Select("Name='" + subCondition[0] + "'")[0]["DID"].ToString();
+                    subCondition_DID = titleInfo.Select("Name='" + subCondition[0].Replace("'", "''") + "'")[0]["DID"].ToString();
                 }
 
                 // The parameter names carry the condition index (@DID0, @Value0, @DID1...) so they

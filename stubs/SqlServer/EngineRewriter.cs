@@ -209,6 +209,8 @@ namespace SqlServerStandIn
             var ps = fc.Parameters;
             string Args(int from = 0) => string.Join(", ", ps.Skip(from).Select(R));
             string Unit() => Lit(Values.DateUnit(Text(ps[0])));
+            // (SELECT ... FOR XML PATH(''), TYPE).value('.', type): the text of the XML
+            if (fc.CallTarget is ExpressionCallTarget xt && name == "VALUE") return R(xt.Expression);
             if (fc.CallTarget != null)
                 throw new SqlError(4121, $"Cannot find either column \"{Text(fc.CallTarget)}\" or the user-defined function or aggregate \"{Text(fc)}\", or the name is ambiguous.");
             string call = name switch
@@ -355,7 +357,11 @@ namespace SqlServerStandIn
             if (qs.HavingClause != null) sb.Append(' ').Append(R(qs.HavingClause));
             if (qs.OrderByClause != null) sb.Append(' ').Append(R(qs.OrderByClause));
             sb.Append(Limit(qs.TopRowFilter, qs.OffsetClause));
-            if (forXml) return "SELECT group_concat([__xml], '') FROM (" + sb + ")";
+            // Without TYPE the text comes back as XML, with &, < and > escaped; TYPE keeps it as it is
+            // for .value('.', ...).
+            if (forXml && ((XmlForClause)qs.ForClause).Options.Any(o => o.OptionKind == XmlForClauseOptions.Type))
+                return "SELECT group_concat([__xml], '') FROM (" + sb + ")";
+            if (forXml) return "SELECT replace(replace(replace(group_concat([__xml], ''), '&', '&amp;'), '<', '&lt;'), '>', '&gt;') FROM (" + sb + ")";
             return sb.ToString();
         }
 

@@ -104,7 +104,7 @@ namespace BelleRia.Tests
                 string renamed = h.OpMatrix("{MID:'d27',C:[{CID:'d27c1',ConditionName:'科室'}],R:[{RID:'d27r1',ResultName:'签核人'}]}", (int)OpType.MatrixDimensionName);
                 string kept = h.GetMatrix("d27");
                 string saved = h.OpMatrix("{MID:'d27',F:[{DID:'d27r1',RowNum:2,ColumnNum:2,LatticeValue:'王五',KeyID:'u3',Code:'E3',Name:'王五'},"
-                    + "{DID:'d27c1',RowNum:2,ColumnNum:1,LatticeValue:'人事部',KeyID:'K2',Code:'D02',Name:'人事'},"
+                    + "{DID:'d27c1',RowNum:2,ColumnNum:1,LatticeValue:'人事&<行政>',KeyID:'K2',Code:'D02',Name:'人事'},"
                     + "{DID:'d27r1',RowNum:1,ColumnNum:2,LatticeValue:'张三',KeyID:'u1',Code:'E1',Name:'张三'},"
                     + "{DID:'d27c1',RowNum:1,ColumnNum:1,LatticeValue:'财务部',KeyID:'K1',Code:'D01',Name:'财务'}]}", (int)OpType.MatrixData);
                 string empty = h.OpMatrix("{MID:'d27',F:[]}", (int)OpType.MatrixData);
@@ -118,9 +118,9 @@ namespace BelleRia.Tests
             Assert.Equal("更新矩阵维度名称成功", r[0]);
             Assert.Equal("d27c1 科室 d27r1 签核人 旧", k["C"][0]["CID"] + " " + k["C"][0]["ConditionName"] + " " + k["R"][0]["RID"] + " " + k["R"][0]["ResultName"] + " " + k["F"][0]["LatticeValue"]);
             Assert.Equal("更新矩阵数据成功 没有要保存的矩阵数据", r[2] + " " + r[3]);
-            Assert.Equal("1/1/d27c1/财务部/K1/D01/财务 1/2/d27r1/张三/u1/E1/张三 2/1/d27c1/人事部/K2/D02/人事 2/2/d27r1/王五/u3/E3/王五",
+            Assert.Equal("1/1/d27c1/财务部/K1/D01/财务 1/2/d27r1/张三/u1/E1/张三 2/1/d27c1/人事&<行政>/K2/D02/人事 2/2/d27r1/王五/u3/E3/王五",
                 string.Join(" ", after["F"].Select(f => string.Join("/", f["RowNum"], f["ColumnNum"], f["DID"], f["LatticeValue"], f["KeyID"], f["Code"], f["Name"]))));
-            Assert.Equal("第1列,第2列 人事部§K2§D02§人事 王五§u3§E3§王五 | 财务部§K1§D01§财务 张三§u1§E1§张三", r[5]);
+            Assert.Equal("第1列,第2列 人事&<行政>§K2§D02§人事 王五§u3§E3§王五 | 财务部§K1§D01§财务 张三§u1§E1§张三", r[5]);
         }
 
         [Fact]
