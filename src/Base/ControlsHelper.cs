@@ -51,8 +51,8 @@ namespace BelleRia.Base
 
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    strBuilder.AppendFormat("<option value=\"{0}\">{1}</option>", dt.Rows[i]["ID"].ToString(),
-                                        dt.Rows[i]["ChargeItemName"].ToString());
+                    strBuilder.AppendFormat("<option value=\"{0}\">{1}</option>", System.Security.SecurityElement.Escape(dt.Rows[i]["ID"].ToString()),
+                                        System.Security.SecurityElement.Escape(dt.Rows[i]["ChargeItemName"].ToString()));
                 }
             }
 

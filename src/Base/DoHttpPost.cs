@@ -63,12 +63,13 @@ namespace BelleRia.Base
             }
             catch (WebException webEx)
             {
-                strResult = webEx.Message;
+                // A failure gives an empty string, not the error text; the error is logged.
+                strResult = "";
                 logger_Err.LogException("NC远程接口调用失败，URL：" + url, webEx);
             }
             catch (Exception ex)
             {
-                strResult = ex.Message;
+                strResult = "";
                 logger_Err.LogException("NC远程接口调用失败，URL：" + url, ex);
             }
             return strResult;
@@ -93,15 +94,15 @@ namespace BelleRia.Base
 
                 StringBuilder builder = new StringBuilder();
                 int i = 0;
-                // Keys and values are joined without URL encoding, so a value containing '&', '='
-                // or non-ASCII characters changes how the form is parsed on the server.
+                // Keys and values are URL encoded (UTF-8), so '&', '=', '+' and non-ASCII characters
+                // reach the server as they are.
                 foreach (var item in dic)
                 {
                     // The '&' separator goes only before the second and later pairs. An empty
                     // dictionary posts an empty body with ContentLength 0.
                     if (i > 0)
                         builder.Append("&");
-                    builder.AppendFormat("{0}={1}", item.Key, item.Value);
+                    builder.AppendFormat("{0}={1}", System.Web.HttpUtility.UrlEncode(item.Key), System.Web.HttpUtility.UrlEncode(item.Value));
                     i++;
                 }
                 byte[] data = Encoding.UTF8.GetBytes(builder.ToString());
@@ -129,12 +130,12 @@ namespace BelleRia.Base
             }
             catch (WebException webEx)
             {
-                strResult = webEx.Message;
+                strResult = "";
                 logger_Err.LogException("NC远程接口调用失败，URL：" + url, webEx); 
             }
             catch (Exception ex)
             {
-                strResult = ex.Message;
+                strResult = "";
                 logger_Err.LogException("NC远程接口调用失败，URL：" + url, ex); 
             }
             return strResult;

@@ -105,7 +105,7 @@ namespace BelleRia.Base
             catch (Exception ex)
             {
                 dbLog.LogMessage("请求异常:" + ex.Message);
-                // The error is logged and then rethrown, unlike PostHeader, which swallows errors.
+                // The error is logged and then rethrown, unlike PostHeader, which answers "".
                 throw ex;
             }
         }
@@ -184,9 +184,9 @@ namespace BelleRia.Base
             }
             catch (Exception ex)
             {
-                // On a network or HTTP error the exception message is returned in place of the
-                // body, and nothing is logged.
-                result = ex.Message;
+                // On a network or HTTP error the error is logged and the result is empty.
+                result = "";
+                dbLog.LogMessage("请求异常:" + ex.Message);
             }
             return result;
         }
@@ -325,8 +325,7 @@ namespace BelleRia.Base
 
                 if (img != null)
                 {
-                    // The image is copied into a new Bitmap before saving, since an Image from a
-                    // disposed stream cannot be saved reliably.
+                    // The image is copied into a new Bitmap before saving.
                     Bitmap bt = new Bitmap(img);
                     bt.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
@@ -473,13 +472,9 @@ namespace BelleRia.Base
 
         public static Image ByteArrayConvertToImage(byte[] buffer)
         {
-            // GDI+ needs its source stream for the whole lifetime of the image, so disposing it
-            // here can break later use of the returned Image. The copy into a Bitmap before saving
-            // avoids that.
-            using (MemoryStream ms = new MemoryStream(buffer))
-            {
-                return Image.FromStream(ms);
-            }
+            // GDI+ needs its source stream for the whole lifetime of the image, so the stream is
+            // left open for the returned Image.
+            return Image.FromStream(new MemoryStream(buffer));
         }
 
         private static string MaskSecret(string text)

@@ -39,7 +39,7 @@ namespace BelleRia.Base
         public static ObteLixResponseData GetResponseData(ReturnCode rc)
         {
             // A null rc is treated as a server failure. Only a negative Code counts as an error,
-            // so a Code of 0 or above succeeds and rc itself becomes the single record.
+            // so a Code of 0 or above succeeds and rc itself becomes the single record, counted.
             if (rc == null)
             {
                 return new ObteLixResponseData("-1", "服务器执行出错");
@@ -52,6 +52,7 @@ namespace BelleRia.Base
             {
                 ObteLixResponseData rd = new ObteLixResponseData("0000", "处理成功");
                 rd.Record.Add(rc);
+                rd.RecordCount = rd.Record.Count;
                 return rd;
             }
         }

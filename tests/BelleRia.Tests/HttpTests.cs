@@ -68,18 +68,19 @@ namespace BelleRia.Tests
                 Assert.Equal("答复", DoHttpPost.DoPost("<a>报文</a>", server.Url));
                 Assert.Equal(new[] { "POST", "text/xml", "<a>报文</a>" }, new[] { server.Method, server.ContentType, server.Body });
 
-                Assert.Equal("答复", DoHttpPost.DoPost(new Dictionary<string, string> { { "a", "1" }, { "b", "二" } }, server.Url));
-                Assert.Equal(new[] { "application/x-www-form-urlencoded", "a=1&b=二" }, new[] { server.ContentType, server.Body });
+                Assert.Equal("答复", DoHttpPost.DoPost(new Dictionary<string, string> { { "a", "1" }, { "b", "二&c=3+4" } }, server.Url));
+                NameValueCollection form = System.Web.HttpUtility.ParseQueryString(server.Body);
+                Assert.Equal(new[] { "application/x-www-form-urlencoded", "1", "二&c=3+4", null }, new[] { server.ContentType, form["a"], form["b"], form["c"] });
             }
         }
 
         [Fact]
-        public void FailuresComeBackAsText()
+        public void FailuresComeBackEmptyAndOtherStatusesAsText()
         {
             using (Loopback server = new Loopback(500, "boom"))
             {
-                Assert.Contains("500", DoHttpPost.DoPost("<a/>", server.Url));
-                Assert.Contains("500", DoHttpPost.DoPost(new Dictionary<string, string>(), server.Url));
+                Assert.Equal("", DoHttpPost.DoPost("<a/>", server.Url));
+                Assert.Equal("", DoHttpPost.DoPost(new Dictionary<string, string>(), server.Url));
             }
             using (Loopback server = new Loopback(202, "queued"))
             {
@@ -131,14 +132,14 @@ namespace BelleRia.Tests
         }
 
         [Fact]
-        public void ErrorsThrowOrComeBackAsTextOrNull()
+        public void ErrorsThrowOrComeBackEmptyOrNull()
         {
             using (Loopback server = new Loopback(500, "boom"))
             {
                 Assert.Throws<WebException>(() => HttpHelper.Post(server.Url, "x=1"));
                 Assert.Throws<WebException>(() => HttpHelper.Get(server.Url));
                 Assert.Throws<WebException>(() => HttpHelper.GetHeader(server.Url));
-                Assert.Contains("500", HttpHelper.PostHeader(server.Url, "{}"));
+                Assert.Equal("", HttpHelper.PostHeader(server.Url, "{}"));
                 Assert.Null(HttpHelper.PostImage(server.Url, "{}"));
                 Assert.Throws<ArgumentException>(() => HttpHelper.PostHeader(server.Url, "{}", new Dictionary<string, string> { { "Content-Type", "text/plain" } }));
             }
