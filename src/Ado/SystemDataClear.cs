@@ -334,7 +334,7 @@ namespace BelleRia.Ado
 
             System.Text.StringBuilder strSql = new System.Text.StringBuilder();
             strSql.AppendLine("");
-            strSql.AppendLine(" select ROW_NUMBER() over(order by a.id) as rowindex,a.ID,a.HouseName,c.ID CustomerID,c.CustomerName,e.ID RentCustomerID,e.CustomerName RentCustomerName,a.OrderStr ");
+            strSql.AppendLine(" select ROW_NUMBER() over(order by a.OrderStr,a.id) as rowindex,a.ID,a.HouseName,c.ID CustomerID,c.CustomerName,e.ID RentCustomerID,e.CustomerName RentCustomerName,a.OrderStr ");
             strSql.AppendLine(" into #tempHouse ");
             strSql.AppendLine(" from CRM_HouseInfo a ");
             strSql.AppendLine(" left join Wygl_Tenement_Sales b on a.ID=b.HouseID and b.TenementStatus=1 ");
@@ -374,14 +374,12 @@ namespace BelleRia.Ado
             }
 
             // SQL Server does not let this ORDER BY decide the ROW_NUMBER values stored in
-            // #tempHouse. rowindex follows a.id, so pages are cut in ID order, not in OrderStr
-            // order.
+            // #tempHouse, so rowindex itself follows OrderStr and the page is read in its order.
             strSql.AppendLine(" order by a.OrderStr ");
 
             // Pages are zero-based: with pageSize 20 and curPage 2 this keeps rows 41 to 60. A
-            // pageSize of 0 gives the range 1 to 0, so no rows come back here, while the count
-            // query still runs.
-            strSql.AppendLine(" select * from #tempHouse where rowindex between " + (pageSize * curPage + 1) + " and " + pageSize * (curPage + 1));
+            // pageSize of 0 keeps every row.
+            strSql.AppendLine(" select * from #tempHouse where rowindex between " + (pageSize * curPage + 1) + " and " + (pageSize == 0 ? int.MaxValue : pageSize * (curPage + 1)) + " order by rowindex");
 
             strSql.AppendLine(" select COUNT(*) cnt from #tempHouse ");
 
@@ -404,9 +402,8 @@ namespace BelleRia.Ado
             {
                 revertingCode = DataSource.Query(conn, strSql.ToString(), paras, result);
             }
-            // result.Tables[0] is read before the null check, so the check cannot protect it. When
-            // the current page is empty, total stays 0 even though rows exist on other pages.
-            if (result.Tables[0].Rows.Count > 0 && result!=null)
+            // The total is read even when the current page is empty; a failed query leaves total 0.
+            if (result != null && result.Tables.Count > 1)
             {
                 total = PublicFuction.CNullToInt(result.Tables[1].Rows[0][0]); 
                 dt=result.Tables[0] ;
@@ -490,9 +487,8 @@ namespace BelleRia.Ado
             {
                 revertingCode = DataSource.Query(conn, strSql.ToString(),paras, result);
             }
-            // This has the same shape as GetHouseInfo: Tables[0] is read before the null check,
-            // and total is filled only when the current page has rows.
-            if (result.Tables[0].Rows.Count > 0 && result != null)
+            // This has the same shape as GetHouseInfo: total is read even when the page is empty.
+            if (result != null && result.Tables.Count > 1)
             {
                 total = PublicFuction.CNullToInt(result.Tables[1].Rows[0][0]);
                 dt = result.Tables[0];

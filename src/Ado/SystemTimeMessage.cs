@@ -52,7 +52,7 @@ namespace BelleRia.Ado
             //推送的消息也设置为已读。
             if (ret.Code > -1)
             {
-                ret = new BelleRia.Ado.SystemMobileMsgPush().SetPushMsgReadAllByKind(10, SystemUsers.UserID);
+                ret = new BelleRia.Ado.SystemMobileMsgPush().SetPushMsgReadAllByKind(10, userID);
             }
 
             return ret;
@@ -114,7 +114,7 @@ namespace BelleRia.Ado
         /// <returns></returns>
         public BelleRia.Base.ReturnCode SetWakeAll()
         {
-            string sqlText = "Update System_TimeMessage \n Set IsWake=1,IsRead=1,ReadDateTime=GetDate(), Remark=IsNull(Remark,'')+'点击提醒总数阅读' \n Where ToUserID='" + HttpContext.Current.Session["UserID"].ToString() + "'  And WakeDateTime<GetDate() And (IsNull(IsWake,0)=0 OR IsNull(IsRead,0)=0 )";
+            string sqlText = "Update System_TimeMessage \n Set IsWake=1,IsRead=1,ReadDateTime=GetDate(), Remark=IsNull(Remark,'')+'点击提醒总数阅读' \n Where ToUserID='" + ((HttpContext.Current.Session["UserID"] != null) ? HttpContext.Current.Session["UserID"].ToString() : "0") + "'  And WakeDateTime<GetDate() And (IsNull(IsWake,0)=0 OR IsNull(IsRead,0)=0 )";
             BelleRia.Base.ReturnCode ret = base.DataSource.Execute(sqlText, null);
             if (ret.Code > -1)
             {
@@ -139,7 +139,7 @@ namespace BelleRia.Ado
         /// <returns></returns>
         public BelleRia.Base.ReturnCode SetWake(Int64 ID)
         {
-            string sqlText = "Update System_TimeMessage \n Set IsWake=1,IsRead=1, ReadDateTime=(Case When ReadDateTime Is Null Then getDate() Else ReadDateTime End) ,Remark=IsNull(Remark,'')+'在总提醒框中删除'+Convert(varchar(20),GetDate(),121) \n Where ToUserID='" + HttpContext.Current.Session["UserID"].ToString() + "'  And ID=" + ID;
+            string sqlText = "Update System_TimeMessage \n Set IsWake=1,IsRead=1, ReadDateTime=(Case When ReadDateTime Is Null Then getDate() Else ReadDateTime End) ,Remark=IsNull(Remark,'')+'在总提醒框中删除'+Convert(varchar(20),GetDate(),121) \n Where ToUserID='" + ((HttpContext.Current.Session["UserID"] != null) ? HttpContext.Current.Session["UserID"].ToString() : "0") + "'  And ID=" + ID;
             BelleRia.Base.ReturnCode ret = base.DataSource.Execute(sqlText, null);
             
             //将推送的消息也设置为已读。

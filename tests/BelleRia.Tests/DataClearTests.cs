@@ -45,10 +45,10 @@ namespace BelleRia.Tests
             return total + " " + rows;
         }
 
-        private static string Deposits(string condition)
+        private static string Deposits(string condition, int page = 0)
         {
             int total;
-            string rows = Seed7.Text(new SystemDataClear().GetDepositInfo(condition, 10, 0, out total, null), "HouseName", "OccurBalance");
+            string rows = Seed7.Text(new SystemDataClear().GetDepositInfo(condition, 10, page, out total, null), "HouseName", "OccurBalance");
             return total + " " + rows;
         }
 
@@ -85,10 +85,11 @@ namespace BelleRia.Tests
         [Fact]
         public void HousesAndImportedDepositsOfTheUsersHousesArePagedAndFiltered()
         {
-            Assert.Equal("2 1803,业主甲;1804, | 2 1804 | 1 1804 | 1 1803 | 0  | 2 1栋101,100.00;1栋102,200.00 | 1 1栋101,100.00 | 1 1栋102,200.00", Web.Get("/Sys/DataClear.aspx", () =>
+            Assert.Equal("2 1803,业主甲;1804, | 2 1804 | 1 1804 | 1 1803 | 0  | 2 1栋101,100.00;1栋102,200.00 | 1 1栋101,100.00 | 1 1栋102,200.00 | 2 1803;1804 | 2  | 2 ", Web.Get("/Sys/DataClear.aspx", () =>
                 string.Join(" | ", Houses("HouseID∝0§HouseName∝", 10, 0, "ID", "CustomerName"), Houses("HouseID∝§HouseName∝", 1, 1, "ID"),
                     Houses("HouseID∝0§HouseName∝102", 10, 0, "ID"), Houses("HouseID∝1803§HouseName∝102", 10, 0, "ID"), Houses("HouseID∝1805§HouseName∝", 10, 0, "ID"),
-                    Deposits("HouseID∝1801§HouseName∝§OperateDate∝"), Deposits("HouseID∝0§HouseName∝§OperateDate∝2026-03-01"), Deposits("HouseID∝0§HouseName∝102§OperateDate∝")), "UserID", 18L));
+                    Deposits("HouseID∝1801§HouseName∝§OperateDate∝"), Deposits("HouseID∝0§HouseName∝§OperateDate∝2026-03-01"), Deposits("HouseID∝0§HouseName∝102§OperateDate∝"),
+                    Houses("HouseID∝0§HouseName∝", 0, 0, "ID"), Houses("HouseID∝0§HouseName∝", 1, 5, "ID"), Deposits("HouseID∝1801§HouseName∝§OperateDate∝", 3)), "UserID", 18L));
         }
     }
 }
