@@ -105,13 +105,17 @@ namespace BelleRia.Base
         public ReturnCode ExecuteDataset(string commandText, ParameterList sqlParameters, DataSet ds)
         {
             ReturnCode rc = new ReturnCode();
+            SqlDataAdapter da = null;
             try
             {
-                // If open failed, con is null and CreateDataAdapter builds a command with no
-                // connection. Fill then throws InvalidOperationException, which is not a
-                // SqlException, so the catch below does not handle it.
+                // If open failed, con is null: the call answers -101, as RunProc does.
                 if (con == null || con.State == ConnectionState.Closed) open();
-                SqlDataAdapter da = CreateDataAdapter(commandText, CommandType.Text, sqlParameters);
+                if (con == null)
+                {
+                    rc.Code = -101;
+                    return rc;
+                }
+                da = CreateDataAdapter(commandText, CommandType.Text, sqlParameters);
                 da.Fill(ds);
                 // 100 is the success code for plain SQL. Stored-procedure calls return the
                 // procedure's own return value instead.
@@ -129,6 +133,8 @@ namespace BelleRia.Base
             }
             finally
             {
+                // The caller's parameters leave this command, so the same list can be used again.
+                if (da != null) da.SelectCommand.Parameters.Clear();
                 // The connection is closed after every call, including calls given an external
                 // connection through the conn overloads. Those callers get their connection back
                 // closed.
@@ -150,10 +156,16 @@ namespace BelleRia.Base
         public ReturnCode ExecuteDataset(string commandText, ParameterList sqlParameters, DataTable dt)
         {
             ReturnCode rc = new ReturnCode();
+            SqlDataAdapter da = null;
             try
             {
                 if (con == null || con.State == ConnectionState.Closed) open();
-                SqlDataAdapter da = CreateDataAdapter(commandText, CommandType.Text, sqlParameters);
+                if (con == null)
+                {
+                    rc.Code = -101;
+                    return rc;
+                }
+                da = CreateDataAdapter(commandText, CommandType.Text, sqlParameters);
                 da.Fill(dt);
                 rc.Code = 100;
                 dbLog.LogDebugTime(commandText + GetParamValues(sqlParameters));
@@ -167,6 +179,7 @@ namespace BelleRia.Base
             }
             finally
             {
+                if (da != null) da.SelectCommand.Parameters.Clear();
                 if (con != null && con.State == ConnectionState.Open)
                 {
                     close();
@@ -289,18 +302,18 @@ namespace BelleRia.Base
         public ReturnCode RunProc(string procName, ParameterList sqlParameters)
         {
             ReturnCode rc = new ReturnCode();
+            SqlCommand com = null;
             try
             {
                 if (con == null || con.State == ConnectionState.Closed) open();
                 // open swallows its own exceptions and leaves con null. This check turns that into
-                // code -101 instead of a null reference. The other query methods do not have this
-                // check.
+                // code -101 instead of a null reference, as in the other query methods.
                 if (con == null)
                 {
                     rc.Code = -101;
                     return rc;
                 }
-                SqlCommand com = CreateCommand(procName, CommandType.StoredProcedure, sqlParameters, null);
+                com = CreateCommand(procName, CommandType.StoredProcedure, sqlParameters, null);
                 com.ExecuteNonQuery();
                 // The return value is only filled in after ExecuteNonQuery has finished. The cast
                 // to int throws if the procedure returns no value. Negative codes mean failure.
@@ -319,6 +332,7 @@ namespace BelleRia.Base
             }
             finally
             {
+                if (com != null) com.Parameters.Clear();
                 if (con != null && con.State == ConnectionState.Open)
                 {
                     close();
@@ -382,11 +396,16 @@ namespace BelleRia.Base
         public ReturnCode RunProc(string ProcedureName, ParameterList sqlParameters, DataTable SqlDT, int cmdTimeout)
         {
             ReturnCode rc = new ReturnCode();
+            SqlDataAdapter da = null;
             try
             {
                 if (con == null || con.State == ConnectionState.Closed) open();
+                if (con == null)
+                {
+                    rc.Code = -101;
+                    return rc;
+                }
 
-                SqlDataAdapter da = null;
                 // Both branches end in CreateCommand, where 0 also falls back to the default. The
                 // check here only picks the overload.
                 if (cmdTimeout == 0)
@@ -426,6 +445,7 @@ namespace BelleRia.Base
             }
             finally
             {
+                if (da != null) da.SelectCommand.Parameters.Clear();
                 if (con != null && con.State == ConnectionState.Open)
                 {
                     close();
@@ -443,10 +463,16 @@ namespace BelleRia.Base
         public ReturnCode RunProc(string ProcedureName, ParameterList sqlParameters, DataSet ds)
         {
             ReturnCode rc = new ReturnCode();
+            SqlDataAdapter da = null;
             try
             {
                 if (con == null || con.State == ConnectionState.Closed) open();
-                SqlDataAdapter da = CreateDataAdapter(ProcedureName, CommandType.StoredProcedure, sqlParameters);
+                if (con == null)
+                {
+                    rc.Code = -101;
+                    return rc;
+                }
+                da = CreateDataAdapter(ProcedureName, CommandType.StoredProcedure, sqlParameters);
                 da.Fill(ds);
                 rc.Code = (int)(da.SelectCommand.Parameters["ReturnValue"].Value);
                 da.SelectCommand.Parameters.Clear();
@@ -468,6 +494,7 @@ namespace BelleRia.Base
             }
             finally
             {
+                if (da != null) da.SelectCommand.Parameters.Clear();
                 if (con != null && con.State == ConnectionState.Open)
                 {
                     close();
@@ -629,10 +656,16 @@ namespace BelleRia.Base
             {
                 for (int i = 0; i < sqlParameters.ParametersCount; i++)
                 {
-                    // Null entries are not skipped here, and an InputOutput value of null is not
-                    // turned into DBNull. Both of these are handled only on the CreateCommand
-                    // path, which RunProc without a table uses.
-                    sqlDataAdapter.SelectCommand.Parameters.Add(sqlParameters.getParameter(i));
+                    // As on the CreateCommand path: null entries are skipped, and an InputOutput
+                    // value of null is sent as DBNull.
+                    SqlParameter sParam = sqlParameters.getParameter(i);
+                    if (sParam == null)
+                        continue;
+                    if (sParam.Direction == ParameterDirection.InputOutput && sParam.Value == null)
+                    {
+                        sParam.Value = DBNull.Value;
+                    }
+                    sqlDataAdapter.SelectCommand.Parameters.Add(sParam);
                 }
                 // Every caller passes parameters through here with a null list to CreateCommand,
                 // so the return-value parameter is added here and not there. It is added even for

@@ -122,6 +122,24 @@ END";
             }));
         }
 
+        [Fact]
+        public void AParameterListServesAgainAndAnUnreachableDatabaseAnswersMinus101()
+        {
+            Db.Execute("Main", "CREATE TABLE Reuse3Rows (ID int, Name nvarchar(20)) INSERT INTO Reuse3Rows VALUES (1, N'甲') INSERT INTO Reuse3Rows VALUES (2, N'乙')");
+            Assert.Equal("乙 乙 -110 -101 -101", Web.Get("/Proc.aspx", () =>
+            {
+                DataTable first = new DataTable(), second = new DataTable(), rows = new DataTable(), none = new DataTable();
+                ParameterList id = Id(2);
+                DataSource.Query("SELECT Name FROM Reuse3Rows WHERE ID = @ID", id, first);
+                ReturnCode failed = DataSource.RunProc("NoSuchProc", id, rows);
+                DataSource.Query("SELECT Name FROM Reuse3Rows WHERE ID = @ID", id, second);
+                const string nowhere = "Server=127.0.0.1,1;Database=Nowhere;User ID=sa;Password=x;Connect Timeout=3";
+                ReturnCode query = DataSource.Query(new SqlConnection(nowhere), "SELECT 1", null, none);
+                ReturnCode proc = DataSource.RunProc(new SqlConnection(nowhere), "NoSuchProc", id, none);
+                return string.Join(" ", Names(first), Names(second), failed.Code, query.Code, proc.Code);
+            }));
+        }
+
         private static string Ids(DataTable dt, int total)
         {
             return total + ":" + string.Join(",", dt.Rows.Cast<DataRow>().Select(r => r["ID"]));
