@@ -88,8 +88,9 @@ namespace BelleRia.Base
                     }
                 }
             }
-            catch
+            catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
+                // The transfer ends the response with a ThreadAbortException, which passes on.
                 context.Response.Redirect("~/noPower.aspx");
             }
         }

@@ -199,7 +199,7 @@ namespace BelleRia.Base
             bool useParentUrl = false;
             if (HttpContext.Current.Request.QueryString != null && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]))
             {
-                parentUrl = HttpUtility.UrlDecode(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]).Replace("http://" + HttpContext.Current.Request.Url.Authority, "");
+                parentUrl = HttpUtility.UrlDecode(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]).Replace(HttpContext.Current.Request.Url.Scheme + "://" + HttpContext.Current.Request.Url.Authority, "");
                 useParentUrl = true;
             }
             string logPrefix = "[DBAccessPageUrl.GetConnectionString][有Session]" + (useParentUrl ? "[取父级URL]" : "[取当前URL]");
@@ -224,7 +224,7 @@ namespace BelleRia.Base
             string body = Encoding.UTF8.GetString(buffer);
             body = body.Replace("+", "%2B").Replace(" ", "%20");
             string data = HttpContext.Current.Server.UrlDecode(body);
-            string key = "01234567890123456789012345678901";
+            string key = GetServerConfig();
             data = Decrypt_NwServer(data, key);
             return data;
         }
@@ -252,8 +252,9 @@ namespace BelleRia.Base
                 if (dt != null && dt.Rows.Count > 0)
                     key = PublicFuction.CNullToStr(dt.Rows[0]["EncryptKey"]);
             }
+            // With no key stored, the key comes from the ServerEncryptKey setting.
             if (string.IsNullOrEmpty(key))
-                key = "01234567890123456789012345678901";
+                key = ConfigurationSettings.AppSettings["ServerEncryptKey"];
             return key;
         }
 
@@ -274,19 +275,23 @@ namespace BelleRia.Base
 
         public static DBAccess[] GetNewDBAccessAll()
         {
-            if (_dbList.Count > 0)
-                return _dbList.ToArray();
-
-            DataSet ds = ExecuteDataSet(SysConfig.ConnectionString, "select * from System_ParamValue where ParamTypeID=90100585 Order by OrderID ");
-            foreach (DataRow row in ds.Tables[0].Rows)
+            // One request at a time reads or fills the shared list.
+            lock (_dbList)
             {
-                DBAccess db = new DBAccess();
-                db.DBAccessID = long.Parse(row["ParamValueID"].ToString());
-                db.DBAccessName = row["ParamValueName"].ToString();
-                db.ConnStr = row["ParamValue"].ToString();
-                _dbList.Add(db);
+                if (_dbList.Count > 0)
+                    return _dbList.ToArray();
+
+                DataSet ds = ExecuteDataSet(SysConfig.ConnectionString, "select * from System_ParamValue where ParamTypeID=90100585 Order by OrderID ");
+                foreach (DataRow row in ds.Tables[0].Rows)
+                {
+                    DBAccess db = new DBAccess();
+                    db.DBAccessID = long.Parse(row["ParamValueID"].ToString());
+                    db.DBAccessName = row["ParamValueName"].ToString();
+                    db.ConnStr = row["ParamValue"].ToString();
+                    _dbList.Add(db);
+                }
+                return _dbList.ToArray();
             }
-            return _dbList.ToArray();
         }
 
         public DBAccess[] GetDBAccessByUserID(long userID)
@@ -295,8 +300,10 @@ namespace BelleRia.Base
             long checkedID = GetCheckedDBAccess(userID);
             List<DBAccess> list = new List<DBAccess>();
             bool hasChecked = false;
-            foreach (DBAccess db in all)
+            foreach (DBAccess shared in all)
             {
+                // The user's own copy carries the mark; the shared list stays as it is.
+                DBAccess db = new DBAccess { DBAccessID = shared.DBAccessID, DBAccessName = shared.DBAccessName, ConnStr = shared.ConnStr };
                 if (ContainDBAccess(userID, db))
                 {
                     if (checkedID == db.DBAccessID)
@@ -476,7 +483,7 @@ namespace BelleRia.Base
 
         private static string ConvertConditionNew(string pageUrl)
         {
-            pageUrl = pageUrl.Replace("http://" + HttpContext.Current.Request.Url.Authority, "");
+            pageUrl = pageUrl.Replace(HttpContext.Current.Request.Url.Scheme + "://" + HttpContext.Current.Request.Url.Authority, "");
             pageUrl = pageUrl.Replace("https://" + HttpContext.Current.Request.Url.Authority, "");
             string appPath = HttpRuntime.AppDomainAppVirtualPath;
             if (appPath.Length > 1)

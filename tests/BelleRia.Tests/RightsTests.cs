@@ -52,8 +52,8 @@ namespace BelleRia.Tests
         public void NoReadRightGoesToNoPowerOnlyWithMessages()
         {
             WebResult result = Web.Run("/System/Menu.aspx", () => new Authorization("M9"), "UserID", 9002L);
-            Assert.Equal(302, result.Status);
-            Assert.Equal("/noPower.aspx", result.Location);
+            Assert.Equal(200, result.Status);
+            Assert.Equal("page:/noPower.aspx", result.Output);
             result = Web.Send("/System/Menu.aspx", null, null, (System.Func<string>)(() =>
             {
                 AuthorizationNoMsg rights = new AuthorizationNoMsg("M9");

@@ -62,6 +62,9 @@ namespace BelleRia.Tests
             Assert.Equal("Main", Conn("/Report/Month.aspx", "DBAccessID", 2L));
             Assert.Equal("Branch2", Conn("/Report/Month.aspx", "DBAccessID", 3L));
             Assert.Equal("Branch1", Conn("/Common/Pick.aspx?ParentDBPageUrl=" + HttpUtility.UrlEncode("/Charge/Edit.aspx"), "DBAccessID", 2L));
+            // Over HTTPS the site's own address is taken off a parent URL too (the test site is 127.0.0.1:80).
+            Assert.Equal("Branch1", Database(Web.Send("/Common/Pick.aspx?ParentDBPageUrl=" + HttpUtility.UrlEncode("https://127.0.0.1:80/Charge/Edit.aspx"), null,
+                new[] { "HTTPS", "on" }, (Func<string>)(() => { Fresh(); return DBAccessPageUrl.GetConnectionString(); }), "DBAccessID", 2L).Value as string));
         }
 
         [Fact]
@@ -109,12 +112,13 @@ namespace BelleRia.Tests
             Assert.Equal("Main", Conn("/Common/Other.aspx?SubDBConfigID=3"));
             Assert.Equal("Main", Conn("/Common/Download.aspx"));
 
-            const string key = "01234567890123456789012345678901";
+            const string key = "BelleRiaTests-ServerKey-01234567"; // the ServerEncryptKey setting
             Assert.Equal("Branch2", Server(Package("10001", key)));
             Assert.Equal("Main", Server(Package("10002", key)));
             Assert.Equal("OA", Server(Package("20002", key)));
             Db.Execute("Main", "INSERT INTO System_ServerConfig (EncryptKey) VALUES ('ServerKey-0123456789abcdefghijkl')");
             Assert.Equal("Branch2", Server(Package("10001", "ServerKey-0123456789abcdefghijkl")));
+            Assert.Equal("OA", Server(Package("20002", "ServerKey-0123456789abcdefghijkl")));
             Assert.Equal("True False ServerKey-0123456789abcdefghijkl", Web.Get("/a.aspx", () =>
             {
                 Fresh();
@@ -130,7 +134,7 @@ namespace BelleRia.Tests
                 Db.Execute(db, "DELETE FROM CRM_OperatorHouse WHERE OperatorCode IN (7001, 7002)");
             Db.Execute("Branch1", "INSERT INTO CRM_OperatorHouse (OperatorCode, HouseID) VALUES (7001, 1)");
             Db.Execute("Branch2", "INSERT INTO CRM_OperatorHouse (OperatorCode, HouseID) VALUES (7001, 1) INSERT INTO CRM_OperatorHouse (OperatorCode, HouseID) VALUES (7002, 1)");
-            Assert.Equal("总部,分公司一,分公司二 总部,分公司一,分公司二 3 2 2:1,3:0 2 3:1 3 1:1,2:0,3:0 0 分公司一 Main Branch2 Branch1", Web.Get("/a.aspx", () =>
+            Assert.Equal("总部,分公司一,分公司二 总部,分公司一,分公司二 3 2 2:1,3:0 2 3:1 3 1:1,2:0,3:0 0 分公司一 Main Branch2 Branch1 2:1,3:0", Web.Get("/a.aspx", () =>
             {
                 Fresh();
                 DBAccessPageUrl access = new DBAccessPageUrl();
@@ -139,12 +143,13 @@ namespace BelleRia.Tests
                 string all = names(access.GetDBAccessAll()), cached = names(DBAccessPageUrl.GetNewDBAccessAll());
                 long checkedBefore = access.GetCheckedDBAccess(7001);
                 access.SetCheckedDBAccess(7001, 2);
-                string mine = access.GetCheckedDBAccess(7001) + " " + marks(access.GetDBAccessByUserID(7001));
+                DBAccess[] mineList = access.GetDBAccessByUserID(7001);
+                string mine = access.GetCheckedDBAccess(7001) + " " + marks(mineList);
                 string firstOnly = HttpContext.Current.Session["DBAccessID"] + " " + marks(access.GetDBAccessByUserID(7002)) + " " + HttpContext.Current.Session["DBAccessID"];
                 string admin = marks(access.GetDBAccessByUserID(1)) + " " + access.GetCheckedDBAccess(7002);
                 HttpContext.Current.Session["DBAccessID"] = 2L;
                 return string.Join(" ", all, cached, checkedBefore, mine, firstOnly, admin, access.GetDBAccess().DBAccessName, Database(access.GetMainServer()),
-                    Database(DBAccessPageUrl.GetServerConnStringBySubDBID(3)), Database(PublicFuction.Decrypt(access.GetServerConnStringByDBID(2))));
+                    Database(DBAccessPageUrl.GetServerConnStringBySubDBID(3)), Database(PublicFuction.Decrypt(access.GetServerConnStringByDBID(2))), marks(mineList));
             }, "DBAccessID", 2L));
         }
 

@@ -175,6 +175,8 @@ namespace BelleRia.Tests
         public override string GetRawUrl() { return "/" + page + (query == "" ? "" : "?" + query); }
         public override string GetServerVariable(string name) { return null; }
         public override string GetHttpVerbName() { return post == null ? "GET" : "POST"; }
+        /// <summary>A request header "HTTPS" makes the request one over HTTPS.</summary>
+        public override bool IsSecure() { return Array.IndexOf(headers, "HTTPS") >= 0; }
 
         public override string GetKnownRequestHeader(int index)
         {
