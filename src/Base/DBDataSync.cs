@@ -689,7 +689,7 @@ namespace BelleRia.Base
         private bool IsAllowSyncFromSub(string strSubConn, int diffDay)
         {
             // Returns true when the branch's precinct or customer data was last synced at least
-            // diffDay days ago. diffDay is clamped to 1 or more, so 0 or a negative parameter
+            // diffDay days ago, or never. diffDay is clamped to 1 or more, so 0 or a negative parameter
             // still means once per calendar day.
             bool isAllowPrecinctSync = false;
 
@@ -697,7 +697,7 @@ namespace BelleRia.Base
 
             string strSql = @"DECLARE @PrecinctLastSyncDateTime DATETIME,@CustomerLastSyncDateTime DATETIME,@DiffPrecinctDay INT,@DiffCustomerDay INT
                             SELECT @PrecinctLastSyncDateTime=PrecinctLastSyncDateTime,@CustomerLastSyncDateTime=CustomerLastSyncDateTime FROM dbo.System_Configs WITH(NOLOCK)
-                            SELECT @PrecinctLastSyncDateTime=ISNULL(@PrecinctLastSyncDateTime,GETDATE()),@CustomerLastSyncDateTime=ISNULL(@CustomerLastSyncDateTime,GETDATE())
+                            SELECT @PrecinctLastSyncDateTime=ISNULL(@PrecinctLastSyncDateTime,'1900-01-01'),@CustomerLastSyncDateTime=ISNULL(@CustomerLastSyncDateTime,'1900-01-01')
                             SELECT @DiffPrecinctDay=DATEDIFF(DAY,@PrecinctLastSyncDateTime,GETDATE()),@DiffCustomerDay=DATEDIFF(DAY,@CustomerLastSyncDateTime,GETDATE())
                             SELECT @DiffDay=ISNULL(@DiffDay,1)
                             IF(@DiffPrecinctDay >= @DiffDay OR @DiffCustomerDay >= @DiffDay)
@@ -837,6 +837,7 @@ namespace BelleRia.Base
             // database listed under a different alias is not seen as the same one.
             if (conn.DataSource == connAct.DataSource && conn.Database == connAct.Database)
             {
+                conn.Close();
                 returnCode.Code = 0;
                 returnCode.Summary = "被同步数据库为主服务器，则不需要同步";
                 return returnCode;
@@ -850,6 +851,7 @@ namespace BelleRia.Base
 
                 ErrorLog(userID, "数据同步：分区数据库服务器正在同步中" + GetDbName(connectStr));
 
+                conn.Close();
                 returnCode.Code = 1;
                 returnCode.Summary = "分区数据库服务器正在同步中，不能重复执行！";
                 return returnCode;
@@ -860,6 +862,7 @@ namespace BelleRia.Base
             if (returnCode.Code != 1)
             {
                 StopDataSyncFromSub(connectStr);
+                conn.Close();
                 returnCode.Code = 1;
                 DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, returnCode.Summary, new Exception("从源数据库获取数据并备份到目标数据库的临时表出错"));
                 ErrorLog(userID, "数据同步：从源数据库获取数据并备份到目标数据库的临时表出错，" + returnCode.Summary + GetDbName(connectStr));
@@ -1685,11 +1688,12 @@ namespace BelleRia.Base
             catch (Exception err)
             {
                 //判断事务是否存在
-                if (null != transaction)
+                if (null != transaction && null != transaction.Connection)
                 {
                     // The transaction is null if the failure came before BeginTransaction, for
-                    // example while reading the source or opening the connection, so rollback is
-                    // skipped then.
+                    // example while reading the source or opening the connection, and has no
+                    // connection once the using block has rolled it back, so rollback is skipped
+                    // then.
                     transaction.Rollback();
                 }
                 returnCode.Code = 0;

@@ -252,6 +252,7 @@ namespace BelleRia.Tests
             Assert.Equal("", Q("Main", Houses));
 
             Config("Main", 1, 1, "Running", null, Day(-3));   // a flag left from days ago is reset
+            Config(B2, 0, 3, "Stoped", null, null);   // a branch never synced is due
             Assert.Equal(6, Web.Get("/Sync/Precinct.aspx", () => new DBDataSync().DateSyncFromAllSubServer(7L)));
             Assert.Equal("8101;8102;8201", Q("Main", Houses));
             Assert.Equal("Stoped", Q("Main", "SELECT DataSyncState FROM System_Configs"));
