@@ -199,7 +199,7 @@ namespace BelleRia.Base
             bool useParentUrl = false;
             if (HttpContext.Current.Request.QueryString != null && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]))
             {
-                parentUrl = HttpUtility.UrlDecode(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]).Replace(HttpContext.Current.Request.Url.Scheme + "://" + HttpContext.Current.Request.Url.Authority, "");
+                parentUrl = HttpUtility.UrlDecode(HttpContext.Current.Request.QueryString["ParentDBPageUrl"]).Replace("http://" + HttpContext.Current.Request.Url.Authority, "").Replace("https://" + HttpContext.Current.Request.Url.Authority, "");
                 useParentUrl = true;
             }
             string logPrefix = "[DBAccessPageUrl.GetConnectionString][有Session]" + (useParentUrl ? "[取父级URL]" : "[取当前URL]");
@@ -483,7 +483,7 @@ namespace BelleRia.Base
 
         private static string ConvertConditionNew(string pageUrl)
         {
-            pageUrl = pageUrl.Replace(HttpContext.Current.Request.Url.Scheme + "://" + HttpContext.Current.Request.Url.Authority, "");
+            pageUrl = pageUrl.Replace("http://" + HttpContext.Current.Request.Url.Authority, "");
             pageUrl = pageUrl.Replace("https://" + HttpContext.Current.Request.Url.Authority, "");
             string appPath = HttpRuntime.AppDomainAppVirtualPath;
             if (appPath.Length > 1)

@@ -318,10 +318,6 @@ namespace BelleRia.Base
                 // The return value is only filled in after ExecuteNonQuery has finished. The cast
                 // to int throws if the procedure returns no value. Negative codes mean failure.
                 rc.Code = (int)com.Parameters["ReturnValue"].Value;
-                // Clearing the collection detaches the parameter objects from this command. That
-                // lets the same SqlParameter instances from the ParameterList be added to another
-                // command later, because a parameter cannot belong to two collections at once.
-                com.Parameters.Clear();
                 dbLog.LogDebugTime(procName + GetParamValues(sqlParameters));
             }
             catch (SqlException ex)
@@ -332,6 +328,10 @@ namespace BelleRia.Base
             }
             finally
             {
+                // Clearing the collection detaches the parameter objects from this command, also
+                // after a failure. That lets the same SqlParameter instances from the ParameterList
+                // be added to another command later, because a parameter cannot belong to two
+                // collections at once.
                 if (com != null) com.Parameters.Clear();
                 if (con != null && con.State == ConnectionState.Open)
                 {
@@ -421,9 +421,6 @@ namespace BelleRia.Base
                 // For the adapter path, the return value is only available after Fill has read
                 // every result set, so it is read after Fill and not before.
                 rc.Code = (int)(da.SelectCommand.Parameters["ReturnValue"].Value);
-                // The parameters are cleared for the same reason as in RunProc without a table, so
-                // the caller's parameter objects can be reused.
-                da.SelectCommand.Parameters.Clear();
                 dbLog.LogDebugTime(ProcedureName + GetParamValues(sqlParameters));
             }
             catch (SqlException ex)
@@ -475,7 +472,6 @@ namespace BelleRia.Base
                 da = CreateDataAdapter(ProcedureName, CommandType.StoredProcedure, sqlParameters);
                 da.Fill(ds);
                 rc.Code = (int)(da.SelectCommand.Parameters["ReturnValue"].Value);
-                da.SelectCommand.Parameters.Clear();
                 dbLog.LogDebugTime(ProcedureName + GetParamValues(sqlParameters));
             }
             catch (SqlException ex)
