@@ -55,7 +55,7 @@ namespace BelleRia.Base
                     System.Net.ServicePointManager.DefaultConnectionLimit = 100;
                     // The certificate is accepted only when there are no policy errors. This
                     // global callback replaces any other callback set elsewhere.
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == System.Net.Security.SslPolicyErrors.None;
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                     httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -78,8 +78,7 @@ namespace BelleRia.Base
                 httpWebRequest.AllowAutoRedirect = false;
                 httpWebRequest.CookieContainer = cookieContainer;
                 httpWebRequest.KeepAlive = true;
-                Stream stream;
-                stream = httpWebRequest.GetRequestStream();
+                Stream stream = httpWebRequest.GetRequestStream();
                 stream.Write(postdatabyte, 0, postdatabyte.Length);
                 stream.Close();
                 httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
@@ -129,7 +128,7 @@ namespace BelleRia.Base
                 System.Net.ServicePointManager.Expect100Continue = true;
                 System.Net.ServicePointManager.CheckCertificateRevocationList = true;
                 System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == System.Net.Security.SslPolicyErrors.None;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                 httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -153,7 +152,7 @@ namespace BelleRia.Base
             }
 
             byte[] data = Encoding.UTF8.GetBytes(json);
-            httpWebRequest.ContentLength = (long)data.Length;
+            httpWebRequest.ContentLength = data.Length;
             string result = "";
 
             try
@@ -169,11 +168,10 @@ namespace BelleRia.Base
 
                 Stream respStream = webResp.GetResponseStream();
 
-                string str = "";
+                string str;
 
                 using (StreamReader streamReader = new StreamReader(respStream, Encoding.UTF8))
                 {
-                    str = "";
                     // Lines are concatenated without separators, so any line breaks in the
                     // response body are lost.
                     while ((str = streamReader.ReadLine()) != null)
@@ -207,7 +205,7 @@ namespace BelleRia.Base
                 System.Net.ServicePointManager.Expect100Continue = true;
                 System.Net.ServicePointManager.CheckCertificateRevocationList = true;
                 System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == System.Net.Security.SslPolicyErrors.None;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                 httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -229,7 +227,7 @@ namespace BelleRia.Base
             }
 
             byte[] data = Encoding.UTF8.GetBytes(json);
-            httpWebRequest.ContentLength = (long)data.Length;
+            httpWebRequest.ContentLength = data.Length;
             string result = "";
             byte[] byteArray = null;
 
@@ -250,11 +248,10 @@ namespace BelleRia.Base
                 // image bytes, so the error is logged and the method returns null.
                 if (respStream == null || (webResp.ContentType != null && webResp.ContentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0))
                 {
-                    string str = "";
+                    string str;
 
                     using (StreamReader streamReader = new StreamReader(respStream, Encoding.UTF8))
                     {
-                        str = "";
                         while ((str = streamReader.ReadLine()) != null)
                         {
                             result += str;
@@ -291,36 +288,36 @@ namespace BelleRia.Base
                 string appSecret = "YOUR_APP_SECRET";
                 //微信接口地址，取配置 WeixinApiUrl，默认 https://api.weixin.qq.com
                 string apiUrl = System.Configuration.ConfigurationSettings.AppSettings["WeixinApiUrl"] ?? "https://api.weixin.qq.com";
-                string url = apiUrl + "/cgi-bin/token?grant_type=client_credential&appid={0}&secret={1}";
-                string url1 = apiUrl + "/wxa/getwxacodeunlimit?access_token={0}";
+                string tokenUrl = apiUrl + "/cgi-bin/token?grant_type=client_credential&appid={0}&secret={1}";
+                string codeUrl = apiUrl + "/wxa/getwxacodeunlimit?access_token={0}";
                 Image img = null;
                 // The page and scene sent are the ones given; the flags are fixed values.
-                Dictionary<string, object> pages = new Dictionary<string, object>();
-                pages.Add("page", page);
-                pages.Add("scene", scene);
-                pages.Add("check_path", false);
-                pages.Add("env_version", "trial");
+                Dictionary<string, object> body = new Dictionary<string, object>();
+                body.Add("page", page);
+                body.Add("scene", scene);
+                body.Add("check_path", false);
+                body.Add("env_version", "trial");
 
-                string json = JsonConvert.SerializeObject(pages);
+                string json = JsonConvert.SerializeObject(body);
 
                 // A token is fetched only when none is cached. A failed fetch stores "" rather
                 // than null, so the next call will try again.
                 if (String.IsNullOrEmpty(HttpHelper.ACCESS_TOKEN))
                 {
-                    string resultAccess = HttpHelper.Get(string.Format(url, appId, appSecret));
+                    string resultAccess = HttpHelper.Get(string.Format(tokenUrl, appId, appSecret));
 
                     AccessToken accessToken = JsonConvert.DeserializeObject<AccessToken>(resultAccess);
                     HttpHelper.ACCESS_TOKEN = accessToken != null && accessToken.access_token != null ? accessToken.access_token : "";
                 }
-                img = HttpHelper.PostImage(string.Format(url1, HttpHelper.ACCESS_TOKEN), json);
+                img = HttpHelper.PostImage(string.Format(codeUrl, HttpHelper.ACCESS_TOKEN), json);
                 // A null image is taken as a sign the cached token expired, so the token is
                 // fetched once more and the request retried exactly once.
                 if (img == null)
                 {
-                    string result = HttpHelper.Get(string.Format(url, appId, appSecret));
+                    string result = HttpHelper.Get(string.Format(tokenUrl, appId, appSecret));
                     AccessToken ac = JsonConvert.DeserializeObject<AccessToken>(result);
                     HttpHelper.ACCESS_TOKEN = ac != null && ac.access_token != null ? ac.access_token : "";
-                    img = HttpHelper.PostImage(string.Format(url1, HttpHelper.ACCESS_TOKEN), json);
+                    img = HttpHelper.PostImage(string.Format(codeUrl, HttpHelper.ACCESS_TOKEN), json);
                 }
 
                 if (img != null)
@@ -362,7 +359,7 @@ namespace BelleRia.Base
                     System.Net.ServicePointManager.Expect100Continue = true;
                     System.Net.ServicePointManager.CheckCertificateRevocationList = true;
                     System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == System.Net.Security.SslPolicyErrors.None;
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                     httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -412,7 +409,7 @@ namespace BelleRia.Base
                     System.Net.ServicePointManager.Expect100Continue = true;
                     System.Net.ServicePointManager.CheckCertificateRevocationList = true;
                     System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == System.Net.Security.SslPolicyErrors.None;
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                     httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
