@@ -72,16 +72,16 @@ namespace BelleRia.Base
 
                 if (!string.IsNullOrEmpty(url) && url.ToLower().IndexOf("newseeserver.aspx") >= 0)
                 {
-                    string packageData = GetPackageDataString2();
+                    string packageData = GetPackageDataString();
                     logger.LogMessage("ObtelixServer请求报文:" + packageData);
                     JObject json = JObject.Parse(packageData.Replace("\r\n", ""));
                     JToken subDBToken = json.SelectToken("Request.Head." + DBCONFIG_FLAG);
                     JToken nwCodeToken = json.SelectToken("Request.Head.NWCode");
-                    if ((object)subDBToken != null && (object)nwCodeToken != null)
+                    if (subDBToken != null && nwCodeToken != null)
                     {
                         bool isAppRoute = IsAppRoute(PublicFuction.CNullToStr(nwCodeToken));
                         string subDBID = PublicFuction.CNullToStr(subDBToken);
-                        if (PublicFuction.CNullToInt64(subDBID) > 0L && isAppRoute)
+                        if (PublicFuction.CNullToInt64(subDBID) > 0 && isAppRoute)
                             return GetServerConnStringBySubDBID(PublicFuction.CNullToInt64(subDBID));
                     }
                 }
@@ -89,7 +89,7 @@ namespace BelleRia.Base
                 if (!string.IsNullOrEmpty(url) && (url.ToLower().IndexOf("testonline.aspx") >= 0 || url.ToLower().IndexOf("download.aspx") >= 0 || url.ToLower().IndexOf("imgshow.aspx") >= 0 || url.ToLower().IndexOf("showfile.aspx") >= 0))
                 {
                     long subDBID = PublicFuction.CNullToInt64(HttpContext.Current.Request.QueryString[DBCONFIG_FLAG]);
-                    if (subDBID > 0L)
+                    if (subDBID > 0)
                         return GetServerConnStringBySubDBID(subDBID);
                 }
             }
@@ -133,7 +133,7 @@ namespace BelleRia.Base
                         string packageData = GetPackageDataString();
                         JObject json = JObject.Parse(packageData.Replace("\r\n", ""));
                         JToken historyToken = json.SelectToken("Request.Data." + HISTORYDB_FLAG);
-                        if ((object)historyToken != null && "1".Equals(historyToken.ToString()))
+                        if (historyToken != null && "1".Equals(historyToken.ToString()))
                             return SysConfig.HistoryConnectionString;
                     }
                     else if (HttpContext.Current != null && HttpContext.Current.Request[HISTORYDB_FLAG] != null)
@@ -143,7 +143,7 @@ namespace BelleRia.Base
                     }
                     else if (HttpContext.Current != null && HttpContext.Current.Request.Headers["Ajax-method"] != null)
                     {
-                        HttpContext.Current.Request.InputStream.Seek(0L, SeekOrigin.Begin);
+                        HttpContext.Current.Request.InputStream.Seek(0, SeekOrigin.Begin);
                         StreamReader reader = new StreamReader(HttpContext.Current.Request.InputStream, Encoding.UTF8);
                         string body = reader.ReadToEnd();
                         if (!string.IsNullOrEmpty(body))
@@ -219,20 +219,7 @@ namespace BelleRia.Base
         private static string GetPackageDataString()
         {
             byte[] buffer = new byte[HttpContext.Current.Request.InputStream.Length];
-            HttpContext.Current.Request.InputStream.Seek(0L, SeekOrigin.Begin);
-            HttpContext.Current.Request.InputStream.Read(buffer, 0, buffer.Length);
-            string body = Encoding.UTF8.GetString(buffer);
-            body = body.Replace("+", "%2B").Replace(" ", "%20");
-            string data = HttpContext.Current.Server.UrlDecode(body);
-            string key = GetServerConfig();
-            data = Decrypt_NwServer(data, key);
-            return data;
-        }
-
-        private static string GetPackageDataString2()
-        {
-            byte[] buffer = new byte[HttpContext.Current.Request.InputStream.Length];
-            HttpContext.Current.Request.InputStream.Seek(0L, SeekOrigin.Begin);
+            HttpContext.Current.Request.InputStream.Seek(0, SeekOrigin.Begin);
             HttpContext.Current.Request.InputStream.Read(buffer, 0, buffer.Length);
             string body = Encoding.UTF8.GetString(buffer);
             body = body.Replace("+", "%2B").Replace(" ", "%20");
@@ -329,7 +316,7 @@ namespace BelleRia.Base
         public long GetCheckedDBAccess(long userID)
         {
             DataSet ds = ExecuteDataSet(SysConfig.ConnectionString, "select Top 1 DBAccessID from System_UserPermission where UserID='" + userID + "'");
-            long dBAccessID = 0L;
+            long dBAccessID = 0;
             if (ds.Tables[0].Rows.Count > 0)
                 dBAccessID = PublicFuction.CNullToInt64(ds.Tables[0].Rows[0][0]);
             return dBAccessID;
@@ -363,7 +350,7 @@ namespace BelleRia.Base
                 string connStr = string.Empty;
                 string sql = "SELECT * FROM dbo.System_ParamValue WHERE ParamTypeID = 90100585 AND ParamValueID = '1'";
                 DataTable dt = new DataTable();
-                DataSource.Query(sql, (ParameterList)null, dt);
+                DataSource.Query(sql, null, dt);
                 if (dt != null && dt.Rows.Count > 0)
                     connStr = PublicFuction.CNullToStr(dt.Rows[0]["ParamValue"]);
                 return PublicFuction.Decrypt(connStr);
@@ -376,7 +363,7 @@ namespace BelleRia.Base
             string connStr = string.Empty;
             string sql = string.Format("select * from System_ParamValue where ParamTypeID = 90100585 and ParamValueID = {0}", dbId);
             DataTable dt = new DataTable();
-            DataSource.Query(sql, (ParameterList)null, dt);
+            DataSource.Query(sql, null, dt);
             if (dt != null && dt.Rows.Count > 0)
                 connStr = PublicFuction.CNullToStr(dt.Rows[0]["ParamValue"]);
             return connStr;
@@ -384,7 +371,7 @@ namespace BelleRia.Base
 
         private bool ContainDBAccess(long userID, DBAccess db)
         {
-            if (userID == 1L)
+            if (userID == 1)
                 return true;
 
             string connStr = PublicFuction.Decrypt(db.ConnStr);
@@ -653,7 +640,7 @@ namespace BelleRia.Base
                 {
                     connString = PublicFuction.CNullToStr(dt.Rows[0]["ConnString"]);
                     HttpContext.Current.Session["CONN_STRING"] = connString;
-                    HttpContext.Current.Session["CONN_STRING_TIME"] = DateTime.Now.AddMinutes(1d);
+                    HttpContext.Current.Session["CONN_STRING_TIME"] = DateTime.Now.AddMinutes(1);
                     return true;
                 }
                 return false;
