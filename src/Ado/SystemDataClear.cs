@@ -45,14 +45,14 @@ namespace BelleRia.Ado
             DataSet result = new DataSet();
             DataTable dt = new DataTable();
 
-            ReturnCode revertingCode;
+            ReturnCode returnCode;
             if (conn == null)
             {
-                revertingCode = DataSource.RunProc("System_DataClear_GetImportData", paras, result);
+                returnCode = DataSource.RunProc("System_DataClear_GetImportData", paras, result);
             }
             else
             {
-                revertingCode = DataSource.RunProc(conn, "System_DataClear_GetImportData", paras, result);
+                returnCode = DataSource.RunProc(conn, "System_DataClear_GetImportData", paras, result);
             }
             // Exactly two result sets are expected from the procedure: the page of rows, then one
             // row holding the total. Any other shape leaves total at 0 and returns an empty table,
@@ -393,14 +393,14 @@ namespace BelleRia.Ado
 
             ParameterList paras = new ParameterList();
             paras.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID); 
-            ReturnCode revertingCode;
+            ReturnCode returnCode;
             if (conn == null)
             {
-                revertingCode = DataSource.Query(strSql.ToString(), result);
+                returnCode = DataSource.Query(strSql.ToString(), result);
             }
             else
             {
-                revertingCode = DataSource.Query(conn, strSql.ToString(), paras, result);
+                returnCode = DataSource.Query(conn, strSql.ToString(), paras, result);
             }
             // The total is read even when the current page is empty; a failed query leaves total 0.
             if (result != null && result.Tables.Count > 1)
@@ -478,14 +478,14 @@ namespace BelleRia.Ado
             
             ParameterList paras = new ParameterList();
             paras.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-            ReturnCode revertingCode;
+            ReturnCode returnCode;
             if (conn == null)
             {
-                revertingCode = DataSource.Query(strSql.ToString(), result);
+                returnCode = DataSource.Query(strSql.ToString(), result);
             }
             else
             {
-                revertingCode = DataSource.Query(conn, strSql.ToString(),paras, result);
+                returnCode = DataSource.Query(conn, strSql.ToString(),paras, result);
             }
             // This has the same shape as GetHouseInfo: total is read even when the page is empty.
             if (result != null && result.Tables.Count > 1)

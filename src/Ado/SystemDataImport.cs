@@ -634,10 +634,9 @@ namespace BelleRia.Ado
         /// <returns></returns>
         public DataTable QueryBatch(string Condition)
         {
-            Hashtable condition = new Hashtable();
             // Conditions arrive as "key=value" pairs joined by '§', with URL-encoded values. For
             // example, "BatchName=A%20B§IsImport=1" gives BatchName "A B" and IsImport "1".
-            condition = this.StringToHashTable(Condition, '§', '=', true); 
+            Hashtable condition = this.StringToHashTable(Condition, '§', '=', true);
 
 
             ParameterList list = new ParameterList();
@@ -670,15 +669,14 @@ namespace BelleRia.Ado
         }
 
         #region
-        public Hashtable StringToHashTable(string condition_string, char p_1, char p_2, bool need_decode)
+        public Hashtable StringToHashTable(string condition_string, char groupSeparator, char pairSeparator, bool need_decode)
         {
-            //以p_1为分隔符把查询条件分割存储在字符串数组条件中
-            char[] c1 = new char[] { p_1 };
-            char[] c2 = new char[] { p_2 };
-            String[] condition_group = new String[0];
+            //以groupSeparator为分隔符把查询条件分割存储在字符串数组条件中
+            char[] c1 = new char[] { groupSeparator };
+            char[] c2 = new char[] { pairSeparator };
             Hashtable condition = new Hashtable();
             // A null condition string throws here; callers must pass at least an empty string.
-            condition_group = condition_string.Split(c1);
+            String[] condition_group = condition_string.Split(c1);
 
             for (int i = 0; i < condition_group.Length; i++)
             {

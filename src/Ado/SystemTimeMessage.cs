@@ -70,10 +70,10 @@ namespace BelleRia.Ado
                      " U.UserName As SendUserName,\n" +
                      " A.WakeDateTime,A.SendDateTime,A.BusinessDateTime,A.ReadDateTime,A.Location From System_TimeMessage A  WITH(NOLOCK) \n" +
                      " Left Join System_Users U  WITH(NOLOCK) ON A.SendUserID=U.UserID \n";
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
-            { ttt = HttpContext.Current.Session["UserID"].ToString(); }
-            sqlText += " Where A.ToUserID='" + ttt + "' \n";
+            { userID = HttpContext.Current.Session["UserID"].ToString(); }
+            sqlText += " Where A.ToUserID='" + userID + "' \n";
             if (sqlWhere != null && !sqlWhere.Equals(""))
             {
                 sqlText += sqlWhere;
@@ -125,11 +125,11 @@ namespace BelleRia.Ado
         /// <summary>
         /// 删除消息
         /// </summary>
-        /// <param name="Conditon">例如：and ToUserID=22 and ID=2</param>
+        /// <param name="Condition">例如：and ToUserID=22 and ID=2</param>
         /// <returns></returns>
-        public BelleRia.Base.ReturnCode DelWake(string Conditon)
+        public BelleRia.Base.ReturnCode DelWake(string Condition)
         {
-            string sqlText = "Delete System_TimeMessage Where ID IN( \nSelect ID From System_TimeMessage A Where 1=1 \n" + Conditon + " )\n";
+            string sqlText = "Delete System_TimeMessage Where ID IN( \nSelect ID From System_TimeMessage A Where 1=1 \n" + Condition + " )\n";
             return base.DataSource.Execute(sqlText, null);
         }
         /// <summary>
@@ -249,10 +249,10 @@ namespace BelleRia.Ado
             string sqlText = "declare @ID Int \n" +
                 " Select Top 1 @ID=ID \n" +
                 " From System_TimeMessage  \n";
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
-            { ttt = HttpContext.Current.Session["UserID"].ToString(); }
-            sqlText += " Where ToUserID='" + ttt + "' And ID=" + PublicFuction.CNullToInt64(ID) + " \n";
+            { userID = HttpContext.Current.Session["UserID"].ToString(); }
+            sqlText += " Where ToUserID='" + userID + "' And ID=" + PublicFuction.CNullToInt64(ID) + " \n";
             sqlText += " Order By WakeDateTime Asc \n" +
                      " Select A.ID,A.StepID,A.WorkID,case when Len(A.Content)>100 then Left(A.Content,100)+'...' else A.Content End As Title,A.Content, \n" +
                      " Case When A.IsWake=1 Then '已提醒' Else '未提醒' End As IsWake, \n" +
@@ -278,10 +278,10 @@ namespace BelleRia.Ado
             //读取结果
             string sqlText = "declare @ID Int \n" +
                 " Set @ID=" + PublicFuction.CNullToInt64(ID) + " \n";
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
-            { ttt = HttpContext.Current.Session["UserID"].ToString(); }
-            sqlText += " Update System_TimeMessage Set  IsRead=1 , ReadDateTime=getDate()  Where ID=@ID And ToUserID='" + ttt + "' And WakeDateTime<=getDate() ";
+            { userID = HttpContext.Current.Session["UserID"].ToString(); }
+            sqlText += " Update System_TimeMessage Set  IsRead=1 , ReadDateTime=getDate()  Where ID=@ID And ToUserID='" + userID + "' And WakeDateTime<=getDate() ";
 
             BelleRia.Base.ReturnCode ret = base.DataSource.Execute(sqlText, null);
 
@@ -303,10 +303,10 @@ namespace BelleRia.Ado
             //读取结果
             string sqlText = "declare @StepID Int \n" +
                 " Set @StepID=" + stepID + " \n";
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
-            { ttt = HttpContext.Current.Session["UserID"].ToString(); }
-            sqlText += " Update System_TimeMessage Set  IsRead=1 , ReadDateTime=getDate()  Where StepID=@StepID And ToUserID='" + ttt + "' And WakeDateTime<=getDate() ";
+            { userID = HttpContext.Current.Session["UserID"].ToString(); }
+            sqlText += " Update System_TimeMessage Set  IsRead=1 , ReadDateTime=getDate()  Where StepID=@StepID And ToUserID='" + userID + "' And WakeDateTime<=getDate() ";
 
             return base.DataSource.Execute(sqlText, null);
         }
@@ -377,11 +377,11 @@ namespace BelleRia.Ado
         /// <param name="WorkID">相关主表ID</param>
         /// <param name="WakeDateTime">提醒时间，默认立即大于当前时间</param>
         /// <param name="BusinessDateTime">业务发生时间，默认为当前时间</param>
-        /// <param name="Reamrk">备注</param>
+        /// <param name="Remark">备注</param>
         /// <returns></returns>
         public int add(string ToUserID, string SendUserID, string Content,
             string Location, string TypeID, string WorkID, string WakeDateTime,
-            string BusinessDateTime, string Reamrk)
+            string BusinessDateTime, string Remark)
         {
             Parameters.addParameter("@ToUserID", ToUserID);
             if (SendUserID != null && !SendUserID.Equals(""))
@@ -390,10 +390,10 @@ namespace BelleRia.Ado
             }
             else
             {
-                string ttt = string.Empty;
+                string userID = string.Empty;
                 if (HttpContext.Current.Session["UserID"] != null)
-                { ttt = HttpContext.Current.Session["UserID"].ToString(); 
-                  Parameters.addParameter("@SendUserID", ttt);
+                { userID = HttpContext.Current.Session["UserID"].ToString(); 
+                  Parameters.addParameter("@SendUserID", userID);
                 }
             }
             if (Content != null && !Content.Equals(""))
@@ -420,9 +420,9 @@ namespace BelleRia.Ado
             {
                 Parameters.addParameter("@BusinessDateTime", BusinessDateTime);
             }
-            if (Reamrk != null && !Reamrk.Equals(""))
+            if (Remark != null && !Remark.Equals(""))
             {
-                Parameters.addParameter("@Remark", Reamrk);
+                Parameters.addParameter("@Remark", Remark);
             }
             //发送时间默认为当前时间
             Parameters.addParameter("@SendDateTime", System.DateTime.Now.ToString());
@@ -455,10 +455,10 @@ namespace BelleRia.Ado
         public int delete(string ID)
         {
             Parameters.addConditions("AND", "ID IN (" + ID + ") \n");
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
-            { ttt = HttpContext.Current.Session["UserID"].ToString();
-              Parameters.addConditions("AND", "ToUserID=" + ttt + " ");
+            { userID = HttpContext.Current.Session["UserID"].ToString();
+              Parameters.addConditions("AND", "ToUserID=" + userID + " ");
             }
             return submit(BusinessBase.OperatorType.Delete, LoggerType.OnlyEror);
         }
@@ -470,12 +470,12 @@ namespace BelleRia.Ado
         /// <param name="Content">消息内容</param>
         /// <param name="WakeDateTime">提醒时间，默认立即大于当前时间</param>
         /// <param name="BusinessDateTime">业务发生时间，默认为当前时间</param>
-        /// <param name="Reamrk">备注</param>
+        /// <param name="Remark">备注</param>
         /// <param name="TypeID">消息类型</param>
         /// <param name="WorkID">相关主表ID</param>
         /// <returns></returns>
         public int update(string SendUserID, string Content,
-           string WakeDateTime, string BusinessDateTime, string Reamrk,
+           string WakeDateTime, string BusinessDateTime, string Remark,
            string TypeID, string WorkID)
         {
             if (SendUserID != null && !SendUserID.Equals(""))
@@ -484,11 +484,11 @@ namespace BelleRia.Ado
             }
             else
             {
-                string ttt = string.Empty;
+                string userID = string.Empty;
                 if (HttpContext.Current.Session["UserID"] != null)
                 {
-                    ttt = HttpContext.Current.Session["UserID"].ToString();
-                    Parameters.addParameter("@SendUserID", ttt);
+                    userID = HttpContext.Current.Session["UserID"].ToString();
+                    Parameters.addParameter("@SendUserID", userID);
                 }
             }
             if (Content != null && !Content.Equals(""))
@@ -503,9 +503,9 @@ namespace BelleRia.Ado
             {
                 Parameters.addParameter("@BusinessDateTime", BusinessDateTime);
             }
-            if (Reamrk != null && !Reamrk.Equals(""))
+            if (Remark != null && !Remark.Equals(""))
             {
-                Parameters.addParameter("@Remark", Reamrk);
+                Parameters.addParameter("@Remark", Remark);
             }
             Parameters.addConditions("AND", "TypeID='" + (TypeID ?? string.Empty).Replace("'", "''") + "' ");
             Parameters.addConditions("AND", "WorkID='" + (WorkID ?? string.Empty).Replace("'", "''") + "' ");
@@ -521,12 +521,12 @@ namespace BelleRia.Ado
         {
             //读取结果
             string sqlText = "";
-            string ttt = string.Empty;
+            string userID = string.Empty;
             if (HttpContext.Current.Session["UserID"] != null)
             {
-                ttt = HttpContext.Current.Session["UserID"].ToString();
+                userID = HttpContext.Current.Session["UserID"].ToString();
             }
-            sqlText += " Update System_TimeMessage Set IsWake=1, IsRead=1 , ReadDateTime=getDate()  Where WorkID=" + taskID + " And StepID in(" + stepID + ",0)  And ToUserID='" + ttt + "' And WakeDateTime<=getDate() ";
+            sqlText += " Update System_TimeMessage Set IsWake=1, IsRead=1 , ReadDateTime=getDate()  Where WorkID=" + taskID + " And StepID in(" + stepID + ",0)  And ToUserID='" + userID + "' And WakeDateTime<=getDate() ";
 
             return base.DataSource.Execute(sqlText, null);
         }
