@@ -320,7 +320,7 @@ namespace BelleRia.Base
                 cmd.CommandTimeout = 1800;
 
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 returnCode.Code = 1;
 
                 setOperateLog(conn, userID, dbID, "PrecinctID:" + precinctID + "->End exec System_PrecinctDataSyncFromSubServerByWeb");
@@ -406,7 +406,7 @@ namespace BelleRia.Base
             {
 
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 returnCode.Code = 1;
                 return returnCode;
             }
@@ -475,7 +475,7 @@ namespace BelleRia.Base
                 cmd.CommandTimeout = 1800;
 
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
 
                 setOperateLog(conn, userID, dbID, "PrecinctID:" + precinctID + "->End exec System_CustomerDataSyncFromSubServerByWeb");
 
@@ -554,7 +554,7 @@ namespace BelleRia.Base
             try
             {
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "exec System_CallCenterDataSyncFromSubServerByWeb " + GetParametersExecStr(cmd.Parameters));
                 returnCode.Code = 1;
                 return returnCode;
@@ -601,7 +601,7 @@ namespace BelleRia.Base
                 select 0
             end ";
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Query(sql, null, dt);
+            DataSource.Query(sql, null, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
                 if (PublicFuction.CNullToInt(dt.Rows[0][0]) == 1)
@@ -661,7 +661,7 @@ namespace BelleRia.Base
 
 
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Query(strSqlBud.ToString(), null, dt);
+            DataSource.Query(strSqlBud.ToString(), null, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
                 if (PublicFuction.CNullToInt(dt.Rows[0][0]) == 1)
@@ -716,7 +716,7 @@ namespace BelleRia.Base
             SqlConnection _conn = new SqlConnection(strSubConn);
 
             DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Query(_conn, strSql, Parameters, dt);
+            DataSource.Query(_conn, strSql, Parameters, dt);
             
             if (dt != null && dt.Rows.Count > 0)
             {
@@ -874,9 +874,6 @@ namespace BelleRia.Base
             returnCode.Code = 0;
             returnCode.Summary = "";
 
-            string[] s = GetUIDPWD(connAct.ConnectionString);
-            string ServerName = "MainServer_" + connAct.Database;
-
             SqlCommand cmd = new SqlCommand("System_DataSyncFromMainServerByWeb", conn);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.Add("@TableIDs", SqlDbType.NVarChar, -1).Value = tableIDs;
@@ -887,7 +884,7 @@ namespace BelleRia.Base
             try
             {
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "exec System_DataSyncFromMainServerByWeb" + GetParametersExecStr(cmd.Parameters));
                 ErrorLog(userID, "数据同步：同步成功" + GetDbName(connectStr));
 
@@ -952,9 +949,9 @@ namespace BelleRia.Base
                 return returnCode;
             }
 
-            // s[0] and s[1] are the user id and password parsed from the main connection string.
-            // They are empty when the string uses integrated security or a different key name.
-            string[] s = GetUIDPWD(connAct.ConnectionString);
+            // The user id and password parsed from the main connection string. They are empty
+            // when the string uses integrated security or a different key name.
+            string[] uidPwd = GetUIDPWD(connAct.ConnectionString);
             string ServerName = "MainServer_" + connAct.Database;
 
             SqlCommand cmd = new SqlCommand(procName, conn);
@@ -962,8 +959,8 @@ namespace BelleRia.Base
             cmd.Parameters.Add("@ServerName", SqlDbType.VarChar, 2000).Value = ServerName;
             cmd.Parameters.Add("@DataSource", SqlDbType.NVarChar, 4000).Value = connAct.DataSource;
             cmd.Parameters.Add("@DataBase", SqlDbType.NVarChar, 200).Value = connAct.Database;
-            cmd.Parameters.Add("@UserName", SqlDbType.VarChar, 200).Value = s[0];
-            cmd.Parameters.Add("@Password", SqlDbType.VarChar, 200).Value = s[1];
+            cmd.Parameters.Add("@UserName", SqlDbType.VarChar, 200).Value = uidPwd[0];
+            cmd.Parameters.Add("@Password", SqlDbType.VarChar, 200).Value = uidPwd[1];
             cmd.Parameters.Add("@UserID", SqlDbType.BigInt, 8).Value = userID;
             if (lstParam != null)
             {
@@ -980,7 +977,7 @@ namespace BelleRia.Base
             try
             {
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "exec " + procName + GetParametersExecStr(cmd.Parameters));
 
                 returnCode.Code = 1;
@@ -1868,7 +1865,7 @@ namespace BelleRia.Base
             try
             {
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "exec System_TaxSetting_DataSyncFromMainServerByWeb" + GetParametersExecStr(cmd.Parameters));
                 returnCode.Code = 1;
                 return returnCode;
@@ -1978,7 +1975,7 @@ namespace BelleRia.Base
             try
             {
                 if (conn.State == ConnectionState.Closed) conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "exec System_NationalCity_DataSyncFromMainServerByWeb" + GetParametersExecStr(cmd.Parameters));
                 returnCode.Code = 1;
                 return returnCode;
@@ -2012,8 +2009,6 @@ namespace BelleRia.Base
         private DataTable GetPrecinctID(string connStr)
         {
             SqlConnection _conn = new SqlConnection(connStr);
-
-            List<long> precinctList = new List<long>();
 
             string strSql = "SELECT ID FROM dbo.CRM_HouseInfo WITH(NOLOCK) WHERE ResKind=1 AND ISNULL(IsDelete,0) = 0 AND ISNULL(IsStop,0)=0";
 
@@ -2054,7 +2049,7 @@ namespace BelleRia.Base
                             END";
 
                 DataTable dt = new DataTable();
-                ReturnCode rc = DataSource.Query(_conn, strSql, null, dt);
+                DataSource.Query(_conn, strSql, null, dt);
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     if (PublicFuction.CNullToInt(dt.Rows[0][0]) == 1)
