@@ -86,9 +86,9 @@ namespace BelleRia.Ado
             string sql = "select a.MenuID,a.MenuName,a.FatherMenuID,a.URL,a.Layer,a.IsLeaf,a.IconIndex,a.OrderID,a.HotKey,a.IsSys,a.ModeType,a.FatherModuleID  from system_CompanyPermission a " +
                 " left join Service_ServerUpgradeConfig b on a.CompanyID = b.CompanyID and a.SystemID = b.SystemID " +
                 " where b.ID = @id order by a.MenuID ";
-            DataTable dt1 = new DataTable();
-            DataSource.Query(sql, pl, dt1);
-            return dt1;
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, pl, dt);
+            return dt;
         }
 
         /// <summary>
@@ -127,19 +127,18 @@ namespace BelleRia.Ado
         public BelleRia.Base.ReturnCode UpdateFromTargetMenu(string id, string returnValues)
         {
             BelleRia.Base.ReturnCode code = new BelleRia.Base.ReturnCode();
-            string ss = returnValues;
-            string[] s = ss.Split('&');
-            if (s.Length != 4)
+            string[] parts = returnValues.Split('&');
+            if (parts.Length != 4)
             {
                 code.Code = -100;
                 code.Summary = "从客户获取到的信息中，参数个数不正确！";
                 return code;
             }
-            string[] str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(s[1]))).Split('=');
+            string[] str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(parts[1]))).Split('=');
             string title = str[1];
-            str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(s[2]))).Substring(6).Split('§');
+            str = HttpUtility.UrlDecode(BelleRia.Base.PublicFuction.unescape(BelleRia.Base.PublicFuction.unescape(parts[2]))).Substring(6).Split('§');
             string[] titleString = title.Split('∝');
-            StringBuilder sb1 = new StringBuilder();
+            StringBuilder sbInsert = new StringBuilder();
             StringBuilder sbColumn = new StringBuilder();
             for (int i = 0; i < titleString.Length; i++)
             {
@@ -148,21 +147,21 @@ namespace BelleRia.Ado
             if (sbColumn.ToString().Length > 0) sbColumn.Remove(sbColumn.ToString().Length - 1, 1);
             for (int i = 0; i < str.Length; i++)
             {
-                StringBuilder sb2 = new StringBuilder();
+                StringBuilder sbValues = new StringBuilder();
                 string[] strs = str[i].Split('∝');
                 for (int j = 0; j < strs.Length; j++)
                 {
                     if (strs[j].ToString().Equals(""))
-                        sb2.Append("null,");
+                        sbValues.Append("null,");
                     else
-                        sb2.Append("'" + strs[j].ToString().Replace("※", "?").Replace("卐", "&").Replace("'", "''") + "',");
+                        sbValues.Append("'" + strs[j].ToString().Replace("※", "?").Replace("卐", "&").Replace("'", "''") + "',");
                 }
-                if (sb2.ToString().Length > 0) sb2.Remove(sb2.ToString().Length - 1, 1);
-                sb1.Append(" insert into system_CompanyPermission(CompanyID,SystemID,menuRight,IsFlag, ");
-                sb1.Append(sbColumn);
-                sb1.Append(" ) values (@CompanyID,@SystemID,'11111',1, ");
-                sb1.Append(sb2);
-                sb1.Append(" ) \n ");
+                if (sbValues.ToString().Length > 0) sbValues.Remove(sbValues.ToString().Length - 1, 1);
+                sbInsert.Append(" insert into system_CompanyPermission(CompanyID,SystemID,menuRight,IsFlag, ");
+                sbInsert.Append(sbColumn);
+                sbInsert.Append(" ) values (@CompanyID,@SystemID,'11111',1, ");
+                sbInsert.Append(sbValues);
+                sbInsert.Append(" ) \n ");
             }
             ParameterList pl = new ParameterList();
             pl.addParameter("@id", id);
@@ -172,7 +171,7 @@ namespace BelleRia.Ado
                 "declare @CompanyID int  " +
                 "declare @SystemID int  " +
                 "select @CompanyID=CompanyID,@SystemID=SystemID from Service_ServerUpgradeConfig where ID = @id \n " +
-                "delete from system_CompanyPermission where CompanyID = @CompanyID and SystemID =@SystemID \n " + sb1.ToString() + " \n " +
+                "delete from system_CompanyPermission where CompanyID = @CompanyID and SystemID =@SystemID \n " + sbInsert.ToString() + " \n " +
                 " commit transaction \n " +
                 " end try \n " +
                 " begin catch \n " +

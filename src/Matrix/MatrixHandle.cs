@@ -762,9 +762,9 @@ namespace BelleRia.Matrix
                 {
                     // The column count comes from the first row only, so every row is expected to
                     // have the same number of cells.
-                    string[] vArr1 = dt.Rows[0]["VStr"].ToString().Split('^');
+                    string[] firstRowCells = dt.Rows[0]["VStr"].ToString().Split('^');
 
-                    for (int i = 0; i < vArr1.Length; i++)
+                    for (int i = 0; i < firstRowCells.Length; i++)
                     {
                         TableData.Columns.Add("第" + (i + 1) + "列", typeof(string));
                     }
@@ -1048,9 +1048,7 @@ namespace BelleRia.Matrix
             Workbook wb = new Workbook();
             wb.Open(stream);
             Worksheet sheet = wb.Worksheets[0];
-            DataTable TableData = new DataTable();
-            TableData = sheet.Cells.ExportDataTable(0, 0, sheet.Cells.MaxRow + 1, sheet.Cells.MaxColumn + 1, true);
-            return TableData;
+            return sheet.Cells.ExportDataTable(0, 0, sheet.Cells.MaxRow + 1, sheet.Cells.MaxColumn + 1, true);
         }
         #endregion
     }
