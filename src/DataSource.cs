@@ -76,8 +76,7 @@ namespace BelleRia
             sqlParameters.addParameter("@pagesize", SqlDbType.Int, 0, PageSize);
             sqlParameters.addParameter("@sql", SqlDbType.VarChar, 0, commandText);
             DataSet SqlDT = new DataSet();
-            ReturnCode result = new ReturnCode();
-            result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
+            ReturnCode result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
             // SqlDT is never null here, so only the result code decides; on failure dt is null and
             // TotalCount is 0.
             if (SqlDT != null && result.Code >= 0)
@@ -118,8 +117,7 @@ namespace BelleRia
             sqlParameters.addParameter("@CurrentPage", SqlDbType.Int, 4, CurrentPage);
             sqlParameters.addParameter("@Pagesize", SqlDbType.Int, 4, PageSize);
             DataSet SqlDT = new DataSet();   
-            ReturnCode result = new ReturnCode();
-            result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
+            ReturnCode result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
             if (SqlDT != null && result.Code >= 0)
             {
                 TotalCount = int.Parse(SqlDT.Tables[0].Rows[0][0].ToString());
@@ -155,8 +153,7 @@ namespace BelleRia
             sqlParameters.addParameter("@IsUnique", SqlDbType.Int, 4, IsUnique);
 
             DataSet SqlDT = new DataSet();
-            ReturnCode result = new ReturnCode();
-            result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
+            ReturnCode result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
             if (SqlDT != null && result.Code >= 0)
             {
                 TotalCount = int.Parse(SqlDT.Tables[0].Rows[0][0].ToString());
@@ -194,8 +191,7 @@ namespace BelleRia
             sqlParameters.addParameter("@Pagesize", SqlDbType.Int, 4, PageSize);
 
             DataSet SqlDT = new DataSet();  
-            ReturnCode result = new ReturnCode();
-            result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
+            ReturnCode result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
             if (SqlDT != null && result.Code >= 0)
             {
                 TotalCount = int.Parse(SqlDT.Tables[0].Rows[0][0].ToString());
@@ -227,8 +223,7 @@ namespace BelleRia
             sqlParameters.addParameter("@OrderType", SqlDbType.Int, 0, OrderType);
             sqlParameters.addParameter("@strWhere", SqlDbType.VarChar, 0,Condition);
             DataTable SqlDT = new DataTable();
-            ReturnCode result = new ReturnCode();
-            result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
+            ReturnCode result = new Database().RunProc(ProcedureName, sqlParameters, SqlDT);
             if (SqlDT != null && result.Code >= 0)
             {
                 dt = SqlDT;

@@ -227,12 +227,11 @@ namespace BelleRia.Base
         internal ReturnCode ExecuteDataset(SqlConnection conn, string commandText,
             ParameterList sqlParameters, string sTableName, DataSet ds)
         {
-            ReturnCode rc = new ReturnCode();
             // The table is created with the requested name before the query runs. Even on failure,
             // an empty table with that name is added to ds.
             DataTable dt = new DataTable(sTableName);
             con = conn;
-            rc = ExecuteDataset(commandText, sqlParameters, dt);
+            ReturnCode rc = ExecuteDataset(commandText, sqlParameters, dt);
             // Adding the table throws DuplicateNameException if ds already has a table with that
             // name. So each name can only be used once per DataSet.
             ds.Tables.Add(dt);
@@ -249,9 +248,8 @@ namespace BelleRia.Base
         public ReturnCode ExecuteDataset(string commandText, ParameterList sqlParameters,
             string sTableName, DataSet ds)
         {
-            ReturnCode rc = new ReturnCode();
             DataTable dt = new DataTable(sTableName);
-            rc = ExecuteDataset(commandText, sqlParameters, dt);
+            ReturnCode rc = ExecuteDataset(commandText, sqlParameters, dt);
             ds.Tables.Add(dt);
             return rc;
         }
