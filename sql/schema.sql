@@ -1,6 +1,6 @@
 -- =====================================================================================
--- schema.sql: the tables and stored procedures that the jobs of the BelleRia library
--- (src/) need, as T-SQL for Microsoft SQL Server, batches split by GO.
+-- schema.sql: the tables and stored procedures that the BelleRia library (src/)
+-- needs, as T-SQL for Microsoft SQL Server, batches split by GO.
 --
 -- The SQL Server replacement in stubs/ (T-SQL run over SQLite) loads this same script
 -- into every database it creates: the main database, each branch database and the

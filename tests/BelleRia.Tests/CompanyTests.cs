@@ -9,8 +9,8 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Rows for the tests of jobs 16-22: written with their identity values, read as "a,b;c,d".</summary>
-    internal static class Seed7
+    /// <summary>Rows for the tests: written with their identity values, read as "a,b;c,d".</summary>
+    internal static class Seed
     {
         public static void Insert(string db, string table, string columns, params string[] rows)
         {
@@ -28,7 +28,7 @@ namespace BelleRia.Tests
         }
     }
 
-    /// <summary>Jobs 16 and 17: a company's menu rights, and the page-control rights of a role.</summary>
+    /// <summary>A company's menu rights, and the page-control rights of a role.</summary>
     [Collection("Web")]
     public class CompanyTests
     {
@@ -52,9 +52,9 @@ namespace BelleRia.Tests
                 Assert.Equal(100, new system_CompanyPermission().batchSet("16", "2", new MenuTree { Root = root }));
             }, "UserID", 1L);
             Assert.Contains("成功设置4条记录!", page.Output);
-            Assert.Equal("M1,11000,0,菜单一,0,m1.aspx,1,0,2,,F1,0,3,F;M11,10000,0,,,,,1,,7,,,,;M2,10100,0,,,,,,,,,,,|0", Seed7.Text("Main",
+            Assert.Equal("M1,11000,0,菜单一,0,m1.aspx,1,0,2,,F1,0,3,F;M11,10000,0,,,,,1,,7,,,,;M2,10100,0,,,,,,,,,,,|0", Seed.Text("Main",
                 "SELECT MenuID, MenuRight, IsFlag, MenuName, FatherMenuID, URL, Layer, IsLeaf, IconIndex, OrderID, HotKey, IsSys, ModeType, FatherModuleID " +
-                "FROM system_CompanyPermission WHERE CompanyID = 16 ORDER BY MenuID") + "|" + Seed7.Text("Main", "SELECT IsFlag FROM Service_ServerUpgradeConfig WHERE CompanyID = 16"));
+                "FROM system_CompanyPermission WHERE CompanyID = 16 ORDER BY MenuID") + "|" + Seed.Text("Main", "SELECT IsFlag FROM Service_ServerUpgradeConfig WHERE CompanyID = 16"));
         }
 
         /// <summary>JavaScript's escape(), which the page applies twice to what the target system sends.</summary>
@@ -79,9 +79,9 @@ namespace BelleRia.Tests
                 ReturnCode good = permission.UpdateFromTargetMenu(config, "op=menu&" +
                     Escape(Escape("title=MenuID∝MenuName∝URL∝OrderID")) + "&" + Escape(Escape("value=T1∝目标※菜单卐'一∝t1.aspx∝§T2∝二∝∝5")) + "&end=1");
                 return bad.Code + " " + bad.Summary + " " + good.Code + " " + permission.updateIsFlag(config, 0).Code + " " +
-                    Seed7.Text(permission.QueryPermission(config), "MenuID", "MenuName", "URL", "OrderID");
+                    Seed.Text(permission.QueryPermission(config), "MenuID", "MenuName", "URL", "OrderID");
             }, "UserID", 1L));
-            Assert.Equal("0;2T1111110;2T2111110;3KEPT11", Seed7.Text("Main", "SELECT IsFlag FROM Service_ServerUpgradeConfig WHERE CompanyID = 162 UNION ALL " +
+            Assert.Equal("0;2T1111110;2T2111110;3KEPT11", Seed.Text("Main", "SELECT IsFlag FROM Service_ServerUpgradeConfig WHERE CompanyID = 162 UNION ALL " +
                 "SELECT CONVERT(varchar(5), SystemID) + MenuID + MenuRight + CONVERT(varchar(5), IsFlag) FROM system_CompanyPermission WHERE CompanyID = 162 ORDER BY 1"));
         }
 
@@ -90,17 +90,17 @@ namespace BelleRia.Tests
         {
             Db.Execute("Main", "INSERT INTO System_Menu (MenuID, FatherMenuID) VALUES ('17A', '0'), ('17A1', '17A'), ('17A11', '17A1'), ('17B', '0') " +
                 "INSERT INTO System_PageControlRoleRights (RoleID, PageControlItemsID, ReadRight, ModifyRight) VALUES (17, 1713, 1, 1)");
-            Seed7.Insert("Main", "System_Page", "PageID, MenuID, PageName, PageUrl", "1701, '17A', N'页一', 'p1.aspx'", "1702, '17A11', N'页二', 'p2.aspx'", "1703, '17B', N'页三', 'p3.aspx'");
-            Seed7.Insert("Main", "System_PageControlItems", "ID, PageID, ControlName", "1711, 1701, N'保存'", "1712, 1702, N'删除'", "1713, 1703, N'打印'");
+            Seed.Insert("Main", "System_Page", "PageID, MenuID, PageName, PageUrl", "1701, '17A', N'页一', 'p1.aspx'", "1702, '17A11', N'页二', 'p2.aspx'", "1703, '17B', N'页三', 'p3.aspx'");
+            Seed.Insert("Main", "System_PageControlItems", "ID, PageID, ControlName", "1711, 1701, N'保存'", "1712, 1702, N'删除'", "1713, 1703, N'打印'");
             Assert.Equal("1 -1 1 1 17A,1701,页一,p1.aspx,1711,保存,17,1,0;17A11,1702,页二,p2.aspx,1712,删除,17,1,1", Web.Get("/Sys/PageControlRights.aspx", () =>
             {
                 System_PageControlRoleRights rights = new System_PageControlRoleRights();
                 ReturnCode saved = rights.Save(17, "1711∝1∝0§1712∝true∝1");
                 ReturnCode bad = rights.Save(17, "x∝1∝1");
                 return saved.Code + " " + bad.Code + " " + rights.Get(17, "17A1").Rows.Count + " " + rights.Get(18, "17B").Rows.Count + " " +
-                    Seed7.Text(rights.Get(17, "17A"), "MenuID", "PageID", "PageName", "PageUrl", "CtrlID", "ControlName", "roleID", "ReadRight", "ModifyRight");
+                    Seed.Text(rights.Get(17, "17A"), "MenuID", "PageID", "PageName", "PageUrl", "CtrlID", "ControlName", "roleID", "ReadRight", "ModifyRight");
             }, "UserID", 1L));
-            Assert.Equal("1711,1,0;1712,1,1", Seed7.Text("Main", "SELECT PageControlItemsID, ReadRight, ModifyRight FROM System_PageControlRoleRights WHERE RoleID = 17 ORDER BY 1"));
+            Assert.Equal("1711,1,0;1712,1,1", Seed.Text("Main", "SELECT PageControlItemsID, ReadRight, ModifyRight FROM System_PageControlRoleRights WHERE RoleID = 17 ORDER BY 1"));
         }
     }
 }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Jobs 1-5: SQL, statements, procedures, paging and table structures, from a page.</summary>
+    /// <summary>SQL, statements, procedures, paging and table structures, from a page.</summary>
     [Collection("Web")]
     public class DataAccessTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Job 19: import batches, on the main database and on a company database (DBAccessID 1902).</summary>
+    /// <summary>Import batches, on the main database and on a company database (DBAccessID 1902).</summary>
     [Collection("Web")]
     public class DataImportTests
     {
@@ -62,8 +62,8 @@ namespace BelleRia.Tests
             {
                 Assert.Equal(Done + " True", Web.Get("/Sys/DataImport.aspx", () => Life("公司批次19", "1902", "Import19") + " " +
                     (new SystemDataImport().AddFileInfo("主库批次19", "", 0, "", 2, "1").Code > 0), "UserID", 19L));
-                Assert.Equal("公司批次19 主库批次19", Seed7.Text("Import19", "SELECT BatchName FROM System_DataImportBatch WHERE BatchName LIKE N'%批次19'") + " " +
-                    Seed7.Text("Main", "SELECT BatchName FROM System_DataImportBatch WHERE BatchName IN (N'公司批次19', N'主库批次19')"));
+                Assert.Equal("公司批次19 主库批次19", Seed.Text("Import19", "SELECT BatchName FROM System_DataImportBatch WHERE BatchName LIKE N'%批次19'") + " " +
+                    Seed.Text("Main", "SELECT BatchName FROM System_DataImportBatch WHERE BatchName IN (N'公司批次19', N'主库批次19')"));
             }
             finally
             {

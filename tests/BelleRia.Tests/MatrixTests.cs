@@ -10,7 +10,7 @@ using X = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Jobs 27-29: decision matrices on the workflow database (BPM), from a page.</summary>
+    /// <summary>Decision matrices on the workflow database (BPM), from a page.</summary>
     [Collection("Web")]
     public class MatrixTests
     {
@@ -52,7 +52,7 @@ namespace BelleRia.Tests
             return string.Join(" ", list.Select(t => (string)t[name]));
         }
 
-        // ---- Job 27: edit, list, read --------------------------------------------------------
+        // ---- Edit, list, read ----------------------------------------------------------------
 
         [Fact]
         public void OpMatrixAddsAMatrixWithItsNameAndDimensions()
@@ -176,7 +176,7 @@ namespace BelleRia.Tests
             Assert.Equal("{\"MID\":null,\"MatrixName\":null,\"OrderBy\":0,\"C\":[],\"R\":[],\"F\":[]}", r[4]);
         }
 
-        // ---- Job 28: look up -----------------------------------------------------------------
+        // ---- Look up -------------------------------------------------------------------------
 
         private static void SeedLookup()
         {
@@ -223,7 +223,7 @@ namespace BelleRia.Tests
             Assert.Equal("3赵六 | 3赵六,4张三 | 1张三,2王五 | 2李四,4 |  |  | 1张三,2王五,3赵六 |  | ", r);
         }
 
-        // ---- Job 29: import from Excel -------------------------------------------------------
+        // ---- Import from Excel ---------------------------------------------------------------
 
         /// <summary>An .xlsx of one sheet holding the rows given, as inline strings.</summary>
         private static MemoryStream Xlsx(params string[][] rows)

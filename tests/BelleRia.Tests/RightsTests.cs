@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Jobs 9-11: menu rights of the signed-in user, and the charge-item combos.</summary>
+    /// <summary>Menu rights of the signed-in user, and the charge-item combos.</summary>
     [Collection("Web")]
     public class RightsTests
     {

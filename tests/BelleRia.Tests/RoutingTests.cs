@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Jobs 7 and 8: the connection of a request, and the branch databases.</summary>
+    /// <summary>The connection of a request, and the branch databases.</summary>
     [Collection("Web")]
     public class RoutingTests
     {

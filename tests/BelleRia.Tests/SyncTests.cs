@@ -7,8 +7,9 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Jobs 23-26: data between the main database (Main) and its branches (SyncBranch1,
-    /// SyncBranch2; SyncHub as the main database of job 25), real databases on the stand-in.</summary>
+    /// <summary>Data between the main database (Main) and its branches (SyncBranch1,
+    /// SyncBranch2; SyncHub as the main database that a branch names for its payment
+    /// configuration), real databases on the stand-in.</summary>
     [Collection("Web")]
     public class SyncTests : IDisposable
     {

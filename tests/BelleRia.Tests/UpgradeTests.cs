@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Job 21: the upgrade reminder a signed-in page reads from the newest upgrade-log row.</summary>
+    /// <summary>The upgrade reminder a signed-in page reads from the newest upgrade-log row.</summary>
     [Collection("Web")]
     public class UpgradeTests
     {

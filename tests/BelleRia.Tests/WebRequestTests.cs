@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BelleRia.Tests
 {
-    /// <summary>Job 22: a customer's web request, stored from a page.</summary>
+    /// <summary>A customer's web request, stored from a page.</summary>
     [Collection("Web")]
     public class WebRequestTests
     {
