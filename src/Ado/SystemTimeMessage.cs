@@ -539,22 +539,22 @@ namespace BelleRia.Ado
         {
             System.Collections.IDictionaryEnumerator ide = ht.GetEnumerator();
 
-            string colum = string.Empty;
+            string columns = string.Empty;
             string data = string.Empty;
             string sql = string.Empty;
 
             while (ide.MoveNext())
             {
-                colum = colum + ide.Key.ToString() + ",";
+                columns = columns + ide.Key.ToString() + ",";
                 data = data + "'" + ide.Value.ToString().Replace("'", "''") + "',";
 
             }
 
-            colum = colum.TrimEnd(',');
+            columns = columns.TrimEnd(',');
 
             data = data.TrimEnd(',');
 
-            sql = " insert into System_TimeMessage (" + colum + ") values (" + data + ")";
+            sql = " insert into System_TimeMessage (" + columns + ") values (" + data + ")";
 
             return base.DataSource.Execute(sql, null);
         }

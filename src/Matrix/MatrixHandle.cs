@@ -830,10 +830,10 @@ namespace BelleRia.Matrix
                 List<string[]> latticeL = new List<string[]>();
 
                 int rowCount = dtLattice.Rows.Count;
-                int columCount = dtLattice.Columns.Count;
+                int columnCount = dtLattice.Columns.Count;
                 // Sheet column j maps to dimension row j (conditions first, then results). A
                 // differing count would misplace every value, so the import stops first.
-                if (dtDimension.Rows.Count!= columCount)
+                if (dtDimension.Rows.Count!= columnCount)
                 {
                     Msg = "找到矩阵维度信息和导入的矩阵维度信息不符";
                     return false;
@@ -843,7 +843,7 @@ namespace BelleRia.Matrix
                 // here, the catch reports it, and the existing data stays untouched.
                 for (int i = 0; i < rowCount; i++)
                 {
-                    for (int j = 0; j < columCount; j++)
+                    for (int j = 0; j < columnCount; j++)
                     {
                         LatticeValue = dtLattice.Rows[i][j].ToString();
                         latticeL.Add(new string[]
