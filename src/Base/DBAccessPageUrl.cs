@@ -268,15 +268,7 @@ namespace BelleRia.Base
                 if (_dbList.Count > 0)
                     return _dbList.ToArray();
 
-                DataSet ds = ExecuteDataSet(SysConfig.ConnectionString, "select * from System_ParamValue where ParamTypeID=90100585 Order by OrderID ");
-                foreach (DataRow row in ds.Tables[0].Rows)
-                {
-                    DBAccess db = new DBAccess();
-                    db.DBAccessID = long.Parse(row["ParamValueID"].ToString());
-                    db.DBAccessName = row["ParamValueName"].ToString();
-                    db.ConnStr = row["ParamValue"].ToString();
-                    _dbList.Add(db);
-                }
+                _dbList.AddRange(new DBAccessPageUrl().GetDBAccessAll());
                 return _dbList.ToArray();
             }
         }
