@@ -548,7 +548,12 @@ namespace BelleRia.Base
             Parameters.addParameter("@DBID", SqlDbType.NVarChar, 0, 0);
             Parameters.addParameter("@UserID", SqlDbType.BigInt, 0, userID);
             DataTable dt_dataSync = new DataTable();
-            DataSource.RunProc(connAct, "System_CallCenterDataSyncFromSubServerByWeb", Parameters, dt_dataSync);
+            if (DataSource.RunProc(connAct, "System_CallCenterDataSyncFromSubServerByWeb", Parameters, dt_dataSync).Code == -101)
+            {
+                returnCode.Code = 0;
+                returnCode.Summary = "连接分区数据库服务器失败！";
+                return returnCode;
+            }
             #endregion
 
             try
@@ -1460,7 +1465,11 @@ namespace BelleRia.Base
                 sql = " select * from " + tableName + " WITH(NOLOCK) where LastUpdateDateTime > DATEADD(HOUR,-2,convert(datetime,'" + lastSyncDate + "')) ";
             }
 
-            DataSource.Query(conn, sql, null, sourceTable);
+            // A source that can't be opened answers -101; the copy then fails instead of sending an empty table.
+            if (DataSource.Query(conn, sql, null, sourceTable).Code == -101)
+            {
+                throw new Exception("连接分区数据库服务器失败！");
+            }
             return sourceTable;
         }
 

@@ -288,6 +288,13 @@ namespace BelleRia.Tests
         }
 
         [Fact]
+        public void APullFromABranchThatCannotBeOpenedFails()
+        {
+            Assert.Equal("0|数据表[CRM_RoomInfo]:连接分区数据库服务器失败！", Web.Get("/Sync/Precinct.aspx", () =>
+                Code(new DBDataSync().PrecinctDataSyncFromSubServer(Unreachable, 7, 11L, 3001L))));
+        }
+
+        [Fact]
         public void BranchNumberAndSyncDates()
         {
             Config("Main", 1, 1, "Stoped", null, Day(-5));
